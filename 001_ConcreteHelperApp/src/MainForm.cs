@@ -1,14 +1,4 @@
 using ConcreteHelper.App.Dialogs;
-using ConcreteHelper.App.Dialogs.AdjustmentDialogs;
-using ConcreteHelper.App.Dialogs.FormworkDialogs;
-using ConcreteHelper.App.Dialogs.MeasureDrawingDialogs;
-using ConcreteHelper.App.Dialogs.PourZoneDialogs;
-using ConcreteHelper.App.Dialogs.RebarDialogs;
-using ConcreteHelper.App.Import;
-using ConcreteHelper.App.Models;
-using ConcreteHelper.App.Models.OpeningModels;
-using ConcreteHelper.App.Models.PourZoneModels;
-using ConcreteHelper.App.Models.RebarModels;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Printing;
 using ConcreteHelper.App.Project;

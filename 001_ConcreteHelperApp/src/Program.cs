@@ -15,7 +15,7 @@ internal static class Program
         foreach (var arg in args)
         {
             // Arguments starting with '/' or '-' are switches, never file paths.
-            if (arg.StartsWith('/') || arg.StartsWith('-')) continue;
+            if (arg.StartsWith("/") || arg.StartsWith("-")) continue;
             try
             {
                 // A malformed path makes GetFullPath throw; the catch skips it and moves to the

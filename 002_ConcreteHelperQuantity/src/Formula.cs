@@ -183,7 +183,7 @@ public static class Formula
             var start = At;
             // The scan takes only ASCII digits and '.', with no exponent. "1.2.3" is read as one
             // token and then rejected by TryParse. ".5" and "5." are accepted.
-            while (At < Source.Length && (char.IsAsciiDigit(Source[At]) || Source[At] == '.'))
+            while (At < Source.Length && ((Source[At] >= '0' && Source[At] <= '9') || Source[At] == '.'))
                 At++;
             // At is still in range here, because the check above ruled out the end of the text.
             if (start == At) throw new FormatException($"「{Source[At]}」は式に使えません。");

@@ -112,7 +112,7 @@ public static class PolygonMath
         double t = ((p.X - a.X) * ex + (p.Y - a.Y) * ey) / len2;
         // Clamping the projection to the segment makes the nearest point an endpoint when p lies
         // beyond either end.
-        t = Math.Clamp(t, 0, 1);
+        t = Math.Min(Math.Max(t, 0), 1);
         double cx = a.X + t * ex, cy = a.Y + t * ey;
         double dx = p.X - cx, dy = p.Y - cy;
         return Math.Sqrt(dx * dx + dy * dy);
@@ -176,8 +176,8 @@ public static class PolygonMath
 
         double total = PolylineLength(pts);
         // Both ends are clamped: total 1000, start 900 and length 300 give the range 900 to 1000.
-        double from = Math.Clamp(startMm, 0, total);
-        double to = Math.Clamp(from + lengthMm, 0, total);
+        double from = Math.Min(Math.Max(startMm, 0), total);
+        double to = Math.Min(Math.Max(from + lengthMm, 0), total);
         if (to - from < 1e-9) return new List<Pt>();
 
         var result = new List<Pt>();
@@ -227,7 +227,7 @@ public static class PolygonMath
             // Guards against division by zero if two kept points still nearly coincide.
             if (segLen < 1e-12) continue;
 
-            double t = Math.Clamp((p - a).Dot(d) / (segLen * segLen), 0, 1);
+            double t = Math.Min(Math.Max((p - a).Dot(d) / (segLen * segLen), 0), 1);
             double dist = (p - (a + d * t)).Length;
             // The strict comparison keeps the earliest segment when two are equally near.
             if (dist < bestDistance)

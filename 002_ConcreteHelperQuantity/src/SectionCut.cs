@@ -29,7 +29,7 @@ public static class SectionCut
         double Project(Pt p)
         {
             var d = p - from;
-            return Math.Clamp((d.X * dir.X + d.Y * dir.Y) / (length * length), 0, 1);
+            return Math.Min(Math.Max((d.X * dir.X + d.Y * dir.Y) / (length * length), 0), 1);
         }
 
         void Close(double b)

@@ -3,17 +3,6 @@ namespace ConcreteHelper.Quantity;
 /// <summary>壁の中心線</summary>
 public readonly record struct WallLine(Guid Id, double X1, double Y1, double X2, double Y2);
 
-/// <summary>この線の端点に何が起きているか</summary>
-public enum WallJunctionKind
-{
-    /// <summary>ひと続きの壁</summary>
-    Through,
-    /// <summary>T字で止まる</summary>
-    Abut,
-    /// <summary>別の線の内側に入り込む</summary>
-    Inside,
-}
-
 /// <summary>壁の端点の状態</summary>
 public readonly record struct WallJunction(
     WallJunctionKind Kind, double X, double Y, Guid OwnerId);

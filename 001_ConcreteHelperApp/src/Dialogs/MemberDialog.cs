@@ -353,8 +353,8 @@ public sealed partial class MemberDialog : DpiAwareForm
         if (_bottomFormworkType.SelectedIndex < 0) _bottomFormworkType.SelectedIndex = 0;
         _pourZone.SelectedItem = _project.PourZoneOf(member);
         if (_pourZone.SelectedIndex < 0) _pourZone.SelectedIndex = 0;
-        // Any basis other than TopMinusHeight shows as index 0, bottom plus height.
-        _basis.SelectedIndex = member.Basis == LevelBasis.TopMinusHeight ? 1 : 0;
+        // Any basis other than Top shows as index 0, bottom plus height.
+        _basis.SelectedIndex = member.Basis == LevelBasis.Top ? 1 : 0;
         _width.Text = Num(member.WidthMm);
         // This cast assumes BandAlign values match the order of the align list: centre, right,
         // left.
@@ -427,7 +427,7 @@ public sealed partial class MemberDialog : DpiAwareForm
         // Unlike kind and floor, an empty pour zone choice clears the zone with Guid.Empty instead
         // of keeping the old value, because index 0 is the "no zone" entry.
         _member.PourZoneId = (_pourZone.SelectedItem as PourZone)?.Id ?? Guid.Empty;
-        _member.Basis = _basis.SelectedIndex == 1 ? LevelBasis.TopMinusHeight : LevelBasis.ExistingBottomPlusHeight;
+        _member.Basis = _basis.SelectedIndex == 1 ? LevelBasis.Top : LevelBasis.Bottom;
         // A wall opening keeps its width and alignment untouched here, since the width box is not
         // shown for it and would otherwise parse as 0.
         if (!IsWallOpening)

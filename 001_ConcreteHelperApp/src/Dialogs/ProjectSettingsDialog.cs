@@ -114,7 +114,7 @@ public sealed class ProjectSettingsDialog : DpiAwareForm
         combo.DropDownWidth = Math.Max(combo.Width, width);
         // The box only grows, from its initial 220 up to at most 460. The list itself may open
         // wider than the box. Example: a longest item of 300 px becomes 300 + scrollbar + 12.
-        combo.Width = Math.Clamp(width, combo.Width, 460);
+        combo.Width = Math.Min(Math.Max(width, combo.Width), 460);
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e)

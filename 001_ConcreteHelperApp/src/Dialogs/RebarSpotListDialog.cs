@@ -220,9 +220,7 @@ public sealed class RebarSpotListDialog : DpiAwareForm
     private double MassOf(Member member, RebarSpotKind? kind)
     {
         if (kind is null) return 0;
-        var shape = new RebarShape(_rebar.PartOf(member),
-            Width: 0, Height: 0, Cover: 0, End1: 0, End2: 0, Overlap: 0,
-            DevelopmentLength: 40, Count: member.Count);
+        var shape = new RebarShape(_rebar.PartOf(member), 0, 0, 0, 0, 0, 0, 40, member.Count, false, null);
         return RebarEngine.TotalMassKg(RebarEngine.Spots(shape, new[] { new RebarSpotCount(kind.ToType(), 1) }));
     }
 

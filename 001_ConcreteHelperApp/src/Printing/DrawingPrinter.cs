@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Printing;
 using System.Windows.Forms;
-using ConcreteHelper.App.Measuring;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Project;
 using ConcreteHelper.App.Ui;
@@ -173,7 +172,7 @@ public sealed class DrawingPrinter : IDisposable
         // target.Width is in 1/100 inch, so /100 gives inches, ×300 gives dots, and ÷pagePt.Width
         // gives pixels per point. For example, a 1191 pt wide page in a 10.5 in area gives
         // 3150/1191 ≈ 2.64. The clamp keeps the scale between 1 and 300/72 ≈ 4.17.
-        var scale = Math.Clamp(target.Width / 100d * MaxDpi / pagePt.Width, 1, MaxDpi / 72);
+        var scale = Math.Min(Math.Max(target.Width / 100d * MaxDpi / pagePt.Width, 1), MaxDpi / 72);
         // 画素数が上限を超えないように縮小する。
         var need = pagePt.Width * scale * pagePt.Height * scale;
         if (need > MaxPixels)

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using ConcreteHelper.App.Dialogs;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Project;
-using ConcreteHelper.App.Theming;
 using ConcreteHelper.App.Ui;
 
 namespace ConcreteHelper.App.Printing;

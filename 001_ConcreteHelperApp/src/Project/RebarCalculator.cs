@@ -13,7 +13,7 @@ public sealed class RebarCalculator
 
     public RebarRules Rules => new(_project.Rebar.LapFactor, _project.Rebar.AnchorFactor, _project.Rebar.HookFactor,
         _project.Rebar.GeneralSmallPitchM, _project.Rebar.GeneralLargePitchM, _project.Rebar.WeldFromDMm,
-        _project.Rebar.ShearEndZoneFactor, _project.Rebar.Structure is StructureType.Earthquake,
+        _project.Rebar.ShearEndZoneFactor, _project.Rebar.Structure is StructureType.WallType,
         _project.Rebar.BeamEndRatio);
 
     public RebarPart PartOf(Member member)
@@ -21,7 +21,7 @@ public sealed class RebarCalculator
         {
             "柱" => RebarPart.Column, "壁" => RebarPart.Wall, "スラブ" => RebarPart.Slab,
             "基礎" => RebarPart.Footing, "梁" or "地中梁" => RebarPart.Beam,
-            _ => RebarPart.Unclassified,
+            _ => RebarPart.Other,
         };
 
     /// <summary>
@@ -95,8 +95,8 @@ public sealed class RebarCalculator
 
         return new WallExtraCounts(
             junctions.Count(j => j.Kind is WallJunctionKind.Corner),
-            junctions.Count(j => j.Kind is WallJunctionKind.TJoint),
-            junctions.Count(j => j.Kind is WallJunctionKind.CrossThroughCrossing),
+            junctions.Count(j => j.Kind is WallJunctionKind.Tee),
+            junctions.Count(j => j.Kind is WallJunctionKind.Cross),
             framed,
             FreeHorizontalEdges(wall, cal));
     }
@@ -356,7 +356,7 @@ public sealed class RebarCalculator
     public RebarShape? ShapeOf(Member member)
     {
         RebarPart part = PartOf(member);
-        if (part is RebarPart.Unclassified) return null;
+        if (part is RebarPart.Other) return null;
 
         PageCalibration? cal = CalibrationOf(member);
         List<Pt> outline = MemberGeometry.OutlineMm(member, cal);

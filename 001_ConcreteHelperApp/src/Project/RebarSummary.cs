@@ -146,7 +146,7 @@ public static class RebarSummary
             var bars = item.Bars;
 
             // 柱で内法が取れない時は、その旨を備考に出す
-            var clearSpanNote = rebar.PartOf(member) == RebarPart.Column && !rebar.ClearSpanMm(member).Known
+            var clearSpanNote = rebar.PartOf(member) == RebarPart.Column && !rebar.ClearSpanMm(member).Resolved
                 ? "内法が取れないので芯々で計算" : "";
 
             foreach (var bar in bars)
@@ -178,7 +178,7 @@ public static class RebarSummary
             .OrderBy(x => FloorOrder(project, x.Member)).ThenBy(x => KindOrder(project, x.Member)).ThenBy(x => x.Member.Order))
         {
             var member = item.Member;
-            var clearSpanNote = rebar.PartOf(member) == RebarPart.Column && !rebar.ClearSpanMm(member).Known
+            var clearSpanNote = rebar.PartOf(member) == RebarPart.Column && !rebar.ClearSpanMm(member).Resolved
                 ? "内法が取れないので芯々で計算" : "";
 
             foreach (var bar in item.Bars)
@@ -201,7 +201,7 @@ public static class RebarSummary
         if (bar.Label.Length > 0) return bar.Label;
 
         var face = RebarLine.FaceName(bar.Face);
-        var zone = bar.Zone == RebarZone.None ? "" : RebarLine.ZoneName(bar.Zone);
+        var zone = bar.Zone == RebarZone.All ? "" : RebarLine.ZoneName(bar.Zone);
         // Empty parts are dropped so no double spaces appear when a bar has no face or zone.
         return string.Join(" ", new[] { RebarLine.RoleName(bar.Role), face, zone }.Where(s => s.Length > 0));
     }

@@ -91,7 +91,7 @@ public static class ConcreteReports
             columns[i] = new ReportColumn
             {
                 Header = header[i],
-                Weight = wide ? Math.Clamp(width / 2f, MaxWeight, MaxWrapWeight) : Math.Clamp(width, 4, MaxWeight),
+                Weight = wide ? Math.Min(Math.Max(width / 2f, MaxWeight), MaxWrapWeight) : Math.Min(Math.Max(width, 4), MaxWeight),
                 Right = right,
                 Wrap = !right,
             };

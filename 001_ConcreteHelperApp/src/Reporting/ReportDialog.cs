@@ -280,7 +280,6 @@ public sealed class ReportDialog : DpiAwareForm
         using var folders = new FolderBrowserDialog
         {
             Description = $"{kinds.Count} 個の CSV を書き出すフォルダーを選んでください",
-            UseDescriptionForTitle = true,
             SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         };
         if (folders.ShowDialog(this) != DialogResult.OK) return;
@@ -308,7 +307,7 @@ public sealed class ReportDialog : DpiAwareForm
         {
             // Files are written one by one; a failure stops the loop, and the files already
             // written stay on disk.
-            foreach (var (kind, path) in planned)
+            foreach (var (kind, path) in planned.Select(p => (p.Key, p.Value)))
             {
                 File.WriteAllText(path, QuantityExport.Build(kind, _project, _calculator, ","),
                     new UTF8Encoding(true));

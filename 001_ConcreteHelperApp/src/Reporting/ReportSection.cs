@@ -42,11 +42,6 @@ public sealed class ReportRow
     public bool Shade { get; init; }
 }
 
-/// <summary>印刷・プレビュー・PDF に出す帳票の部分。</summary>
-public interface IReportPart
-{
-}
-
 /// <summary>表の帳票。</summary>
 public sealed class ReportSection : IReportPart
 {

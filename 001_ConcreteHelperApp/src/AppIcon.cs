@@ -1,0 +1,6 @@
+namespace ConcreteHelper.App;
+
+public static class AppIcon
+{
+    public static void Apply(Form form) { }
+}

@@ -1,0 +1,6 @@
+namespace ConcreteHelper.App.Dialogs;
+
+public sealed class AboutDialog : DpiAwareForm
+{
+    public AboutDialog(ILicenseService license) { }
+}

@@ -1,0 +1,6 @@
+namespace ConcreteHelper.App.Dialogs;
+
+public sealed class LicenseKeyDialog : DpiAwareForm
+{
+    public LicenseKeyDialog(KeyLicenseService license) { }
+}

@@ -1,0 +1,5 @@
+namespace ConcreteHelper.App;
+
+public class DpiAwareForm : Form
+{
+}

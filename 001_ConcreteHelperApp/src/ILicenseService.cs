@@ -1,0 +1,8 @@
+namespace ConcreteHelper.App;
+
+public interface ILicenseService
+{
+    bool IsPurchased { get; }
+    bool CanPrint { get; }
+    bool CanExport { get; }
+}

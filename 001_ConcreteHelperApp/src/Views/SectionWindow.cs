@@ -1,0 +1,5 @@
+namespace ConcreteHelper.App.Views;
+
+public sealed class SectionWindow : DpiAwareForm
+{
+}
