@@ -14,5 +14,6 @@ public sealed class AppSettings
     public bool ShowFormwork { get; set; }
     public bool RotateViewWithSkew { get; set; }
     public bool ShowCalibration { get; set; } = true;
+    public static AppSettings Load() => new();
     public void Save() { }
 }
