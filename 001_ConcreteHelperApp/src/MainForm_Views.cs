@@ -23,7 +23,7 @@ public sealed partial class MainForm
         }
         if (Calibration is not { IsCalibrated: true })
         {
-            SetHint("断面プレビュー: このページは縮尺が未設定です。図面メニューの基準寸法で縮尺を合わせてください。");
+            SetHint("断面プレビュー: このページは縮尺が未設定です。図面メニューの「基準線を設定」で縮尺を合わせてください。");
             return;
         }
         int page = _canvas.PageIndex;
@@ -53,7 +53,7 @@ public sealed partial class MainForm
     {
         if (!_project.UsesPourZones)
         {
-            SetHint("打設区画がありません。設定メニューの打設区画で区画を作り、部材に割り当ててください。");
+            SetHint("打設区画がありません。設定メニューの「打設区画の設定」で区画を作り、部材に割り当ててください。");
             return;
         }
         if (Current is not { } doc)

@@ -94,8 +94,9 @@ public sealed class DrawingPrinter : IDisposable
         // The same Document can be previewed and then printed, so each run starts again from the
         // first page.
         _index = 0;
-        // Preview is always allowed. Real printing needs the licence.
-        if (e.PrintAction == PrintAction.PrintToPreview || _license.CanPrint)
+        // Preview is always allowed. Real printing needs the licence. (Mono raises BeginPrint
+        // without the print action, so the preview controller is asked as well.)
+        if (e.PrintAction == PrintAction.PrintToPreview || Document.PrintController.IsPreview || _license.CanPrint)
         {
             return;
         }

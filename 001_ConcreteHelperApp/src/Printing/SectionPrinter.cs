@@ -49,7 +49,7 @@ public sealed class SectionPrinter : IDisposable
     {
         // Preview always proceeds, and real printing is cancelled only when the licence forbids
         // it.
-        if (e.PrintAction == PrintAction.PrintToPreview || _license.CanPrint) return;
+        if (e.PrintAction == PrintAction.PrintToPreview || Document.PrintController.IsPreview || _license.CanPrint) return;
 
         e.Cancel = true;
         MessageBox.Show(

@@ -20,7 +20,7 @@ public static class MeasureDrawing
         var bmp = doc.RenderPage(pageIndex, scale);
         using var g = Graphics.FromImage(bmp);
         var shown = DrawMembers(g, project, doc, pageIndex, (float)scale, colorBy);
-        if (legend) DrawLegend(g, shown, (float)scale, bmp.Width);
+        if (legend) DrawLegend(g, shown, TextUnit(doc, pageIndex, (float)scale), bmp.Width);
         return bmp;
     }
 
@@ -36,7 +36,8 @@ public static class MeasureDrawing
         // Voids come after the concrete members so that they paint over them as openings.
         var members = project.MembersOn(doc, pageIndex).Where(m => m.Visible).OrderBy(m => m.IsVoid).ToList();
         var legend = new List<(string Name, Color Color, int Order)>();
-        using var font = new Font(FontFamily, 7f * scale, GraphicsUnit.Pixel);
+        using var font = new Font(FontFamily, 7f * TextUnit(doc, pageIndex, scale), GraphicsUnit.Pixel);
+        var labels = new List<(string Text, PointF Centre, Color Color)>();
         foreach (var member in members)
         {
             var outline = MemberGeometry.OutlinePdf(member, calibration);
@@ -49,13 +50,27 @@ public static class MeasureDrawing
             if (member.IsVoid) pen.DashStyle = DashStyle.Dash;
             if (points.Length >= 3) g.FillPolygon(fill, points);
             if (points.Length >= 3) g.DrawPolygon(pen, points); else g.DrawLine(pen, points[0], points[1]);
-            if (member.Name.Length == 0) continue;
-            float cx = (points.Min(p => p.X) + points.Max(p => p.X)) / 2, cy = (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2;
-            var size = g.MeasureString(member.Name, font);
-            using var text = new SolidBrush(Color.FromArgb(style.Color.R * 6 / 10, style.Color.G * 6 / 10, style.Color.B * 6 / 10));
-            g.DrawString(member.Name, font, text, cx - size.Width / 2, cy - size.Height / 2);
+            labels.Add((member.Name, new PointF((points.Min(p => p.X) + points.Max(p => p.X)) / 2,
+                (points.Min(p => p.Y) + points.Max(p => p.Y)) / 2), style.Color));
+        }
+        // Names go on top of every fill, so that an opening does not hide the name of its slab.
+        foreach (var (text, centre, color) in labels.Where(l => l.Text.Length > 0))
+        {
+            var size = g.MeasureString(text, font);
+            using var brush = new SolidBrush(Color.FromArgb(color.R * 6 / 10, color.G * 6 / 10, color.B * 6 / 10));
+            g.DrawString(text, font, brush, centre.X - size.Width / 2, centre.Y - size.Height / 2);
         }
         return legend.OrderBy(e => e.Order).Select(e => (e.Name, e.Color)).ToList();
+    }
+
+    /// <summary>
+    /// Pixels per text point: pages larger than A4 get larger text, so that labels keep their size
+    /// when the page is printed shrunk to the paper (an A1 sheet, 2384 pt across, gets 2.8 times).
+    /// </summary>
+    private static float TextUnit(PdfDocumentSource doc, int pageIndex, float scale)
+    {
+        var size = doc.PageSizes[pageIndex];
+        return scale * Math.Max(1f, Math.Max(size.Width, size.Height) / 842f);
     }
 
     /// <summary>The legend name, colour and order of a concrete member: its kind, or its pour zone.</summary>

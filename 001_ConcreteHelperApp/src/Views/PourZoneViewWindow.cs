@@ -35,8 +35,8 @@ public sealed class PourZoneViewWindow : DpiAwareForm
         };
         foreach (var (header, width, number) in new[]
         {
-            ("打設区画", 110, false), ("打設日", 90, false), ("規格", 90, false), ("部材数", 60, true),
-            ("正味 (m³)", 80, true), ("加減 (m³)", 80, true), ("計 (m³)", 80, true), ("発注 (m³)", 80, true),
+            ("打設区画", 90, false), ("打設日", 84, false), ("規格", 90, false), ("部材数", 56, true),
+            ("正味 (m³)", 72, true), ("加減 (m³)", 72, true), ("計 (m³)", 72, true), ("発注 (m³)", 72, true),
         })
         {
             var column = new DataGridViewTextBoxColumn { HeaderText = header, Width = width, SortMode = DataGridViewColumnSortMode.NotSortable };
@@ -56,8 +56,12 @@ public sealed class PourZoneViewWindow : DpiAwareForm
         Controls.Add(split);
         Controls.Add(DialogButtons.Row([], close));
         CancelButton = close;
-        // The splitter is placed once the window has its size; the drawing takes the left half.
-        Load += (_, _) => split.SplitterDistance = split.Width / 2;
+        // The splitter is placed once the window has its size; the table keeps the width of its columns.
+        Load += (_, _) =>
+        {
+            split.SplitterDistance = split.Width - Dpi.Scale(630, this);
+            grid.ClearSelection();
+        };
     }
 
     protected override void Dispose(bool disposing)
