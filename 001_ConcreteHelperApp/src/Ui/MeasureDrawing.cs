@@ -36,7 +36,8 @@ public static class MeasureDrawing
         // Voids come after the concrete members so that they paint over them as openings.
         var members = project.MembersOn(doc, pageIndex).Where(m => m.Visible).OrderBy(m => m.IsVoid).ToList();
         var legend = new List<(string Name, Color Color, int Order)>();
-        using var font = new Font(FontFamily, 7f * TextUnit(doc, pageIndex, scale), GraphicsUnit.Pixel);
+        float unit = TextUnit(doc, pageIndex, scale);
+        using var font = new Font(FontFamily, 7f * unit, GraphicsUnit.Pixel);
         var labels = new List<(string Text, PointF Centre, Color Color)>();
         foreach (var member in members)
         {
@@ -46,7 +47,7 @@ public static class MeasureDrawing
             var style = member.IsVoid ? (Name: "開口", Color: Color.FromArgb(110, 114, 120), Order: 0) : StyleOf(project, member, colorBy);
             if (!member.IsVoid && !legend.Any(e => e.Name == style.Name)) legend.Add(style);
             using var fill = new SolidBrush(member.IsVoid ? Color.FromArgb(200, Color.White) : Color.FromArgb(80, style.Color));
-            using var pen = new Pen(style.Color, 1.2f * scale);
+            using var pen = new Pen(style.Color, unit);
             if (member.IsVoid) pen.DashStyle = DashStyle.Dash;
             if (points.Length >= 3) g.FillPolygon(fill, points);
             if (points.Length >= 3) g.DrawPolygon(pen, points); else g.DrawLine(pen, points[0], points[1]);
@@ -64,7 +65,7 @@ public static class MeasureDrawing
     }
 
     /// <summary>
-    /// Pixels per text point: pages larger than A4 get larger text, so that labels keep their size
+    /// Pixels per point of text and line width: pages larger than A4 get larger ones, so that they keep their size
     /// when the page is printed shrunk to the paper (an A1 sheet, 2384 pt across, gets 2.8 times).
     /// </summary>
     private static float TextUnit(PdfDocumentSource doc, int pageIndex, float scale)
