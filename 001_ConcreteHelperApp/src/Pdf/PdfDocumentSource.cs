@@ -72,6 +72,7 @@ internal static class Pdfium
 {
     public const int FPDFBitmap_BGRA = 4;
     public const int FPDF_ANNOT = 0x01;
+    public const int FPDFBitmap_BGRx = 3;
     private static readonly object Gate = new();
     private static bool _initialized;
 
@@ -93,6 +94,23 @@ internal static class Pdfium
         }
     }
 
+    /// <summary>Runs PDFium calls on a document not loaded from bytes (the PDF writer) under the same lock.</summary>
+    public static T Locked<T>(Func<T> use)
+    {
+        lock (Gate)
+        {
+            if (!_initialized) { FPDF_InitLibrary(); _initialized = true; }
+            return use();
+        }
+    }
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate int WriteBlock(nint self, nint data, nuint size);
+
+    /// <summary>FPDF_FILEWRITE: a version and the block-writing callback.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct FileWrite { public int Version; public nint WriteBlock; }
+
     [DllImport("pdfium.dll")] public static extern void FPDF_InitLibrary();
     [DllImport("pdfium.dll")] public static extern nint FPDF_LoadMemDocument(nint data, int size, nint password);
     [DllImport("pdfium.dll")] public static extern void FPDF_CloseDocument(nint document);
@@ -104,4 +122,12 @@ internal static class Pdfium
     [DllImport("pdfium.dll")] public static extern void FPDFBitmap_FillRect(nint bitmap, int left, int top, int width, int height, uint color);
     [DllImport("pdfium.dll")] public static extern void FPDF_RenderPageBitmap(nint bitmap, nint page, int startX, int startY, int sizeX, int sizeY, int rotate, int flags);
     [DllImport("pdfium.dll")] public static extern void FPDFBitmap_Destroy(nint bitmap);
+    [DllImport("pdfium.dll")] public static extern nint FPDF_CreateNewDocument();
+    [DllImport("pdfium.dll")] public static extern nint FPDFPage_New(nint document, int index, double width, double height);
+    [DllImport("pdfium.dll")] public static extern nint FPDFPageObj_NewImageObj(nint document);
+    [DllImport("pdfium.dll")] public static extern int FPDFImageObj_SetBitmap(nint pages, int count, nint imageObject, nint bitmap);
+    [DllImport("pdfium.dll")] public static extern int FPDFImageObj_SetMatrix(nint imageObject, double a, double b, double c, double d, double e, double f);
+    [DllImport("pdfium.dll")] public static extern void FPDFPage_InsertObject(nint page, nint pageObject);
+    [DllImport("pdfium.dll")] public static extern int FPDFPage_GenerateContent(nint page);
+    [DllImport("pdfium.dll")] public static extern int FPDF_SaveAsCopy(nint document, ref FileWrite fileWrite, uint flags);
 }
