@@ -1,4 +1,5 @@
 using ConcreteHelper.App.Dialogs;
+using ConcreteHelper.App.Import;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Printing;
 using ConcreteHelper.App.Project;
