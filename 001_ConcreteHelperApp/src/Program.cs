@@ -14,8 +14,9 @@ internal static class Program
     {
         foreach (var arg in args)
         {
-            // Arguments starting with '/' or '-' are switches, never file paths.
-            if (arg.StartsWith("/") || arg.StartsWith("-")) continue;
+            // Arguments starting with '/' or '-' are switches, unless they name a file (an absolute path
+            // under Mono starts with '/').
+            if ((arg.StartsWith("/") || arg.StartsWith("-")) && !File.Exists(arg)) continue;
             try
             {
                 // A malformed path makes GetFullPath throw; the catch skips it and moves to the
