@@ -66,11 +66,10 @@ public readonly struct BuildingTransform
     /// </remarks>
     public static BuildingTransform? FromAnchors(Pt pageA, Pt pageB, Pt buildingA, Pt buildingB)
     {
-        // 図面側は Y を反転してから角度を求める
-        var src = new Pt(pageA.X, -pageA.Y);
-        // Page Y is flipped here, and ToBuilding flips it the same way, so both anchors and
-        // converted points are in one flipped frame.
-        var dst = new Pt(pageB.X, -pageB.Y);
+        // Page mm and building coordinates both have Y up, so no flip is needed: a flip would
+        // mirror the plan about the anchor line.
+        var src = pageA;
+        var dst = pageB;
 
         var srcVec = dst - src;
         var dstVec = buildingB - buildingA;
@@ -80,7 +79,7 @@ public readonly struct BuildingTransform
         if (srcVec.Length < Eps || dstVec.Length < Eps) return null;
 
         // This angle is not normalized and may fall outside (-π, π]. Cos and sin do not depend on
-        // that. Example: flipped page vector (1, 0) and building vector (0, 1) give π/2.
+        // that. Example: page vector (1, 0) and building vector (0, 1) give π/2.
         var angle = Math.Atan2(dstVec.Y, dstVec.X) - Math.Atan2(srcVec.Y, srcVec.X);
         // The transform rotates about page A and moves it onto building A. No scale is fitted, so
         // B lands on building B only when both anchor distances are equal.
@@ -92,7 +91,7 @@ public readonly struct BuildingTransform
     {
         if (!_aligned) return pageMm;
         var dx = pageMm.X - _srcX;
-        var dy = -pageMm.Y - _srcY;
+        var dy = pageMm.Y - _srcY;
         return new Pt(
             _cos * dx - _sin * dy + _dstX,
             _sin * dx + _cos * dy + _dstY);
@@ -104,10 +103,9 @@ public readonly struct BuildingTransform
         if (!_aligned) return building;
         var dx = building.X - _dstX;
         var dy = building.Y - _dstY;
-        // The inverse rotation uses the transposed matrix. The outer minus on the next line undoes
-        // the Y flip applied in ToBuilding.
+        // The inverse rotation uses the transposed matrix.
         var imgX = _cos * dx + _sin * dy + _srcX;
-        var imgY = -(-_sin * dx + _cos * dy + _srcY);
+        var imgY = -_sin * dx + _cos * dy + _srcY;
         return new Pt(imgX, imgY);
     }
 }

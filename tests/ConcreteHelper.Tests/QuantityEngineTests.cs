@@ -116,6 +116,9 @@ public class BuildingTransformTests
         Assert.Equal(5000, b.X, 6); Assert.Equal(0, b.Y, 6);
         var back = t.ToPage(new Pt(5000, 0));
         Assert.Equal(100, back.X, 6); Assert.Equal(5200, back.Y, 6);
+        // A point off the anchor line keeps its side: page +X is building -Y after the quarter turn.
+        var off = t.ToBuilding(new Pt(1100, 200));
+        Assert.Equal(0, off.X, 6); Assert.Equal(-1000, off.Y, 6);
         Assert.Null(BuildingTransform.FromAnchors(new Pt(1, 1), new Pt(1, 1), new Pt(0, 0), new Pt(1, 0)));
     }
 }
