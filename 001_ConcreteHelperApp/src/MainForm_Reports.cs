@@ -9,6 +9,7 @@ public sealed partial class MainForm
     private readonly Label _pageTotals = new() { Dock = DockStyle.Fill, Padding = new Padding(8), Font = new Font("Yu Gothic UI", 10.5f) };
     private readonly DataGridView _summaryGrid = TableGrid();
     private readonly DataGridView _membersGrid = TableGrid();
+    private static Font? _boldCells;
 
     private void BuildBottomTabs()
     {
@@ -56,7 +57,7 @@ public sealed partial class MainForm
                 if (double.TryParse(cells[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
                     row.Cells[i].Style.Alignment = DataGridViewContentAlignment.MiddleRight;
             if (cells[0] is "合計" or "全階" || cells[0].EndsWith(" 計", StringComparison.Ordinal))
-                row.DefaultCellStyle.Font = new Font(grid.Font, FontStyle.Bold);
+                row.DefaultCellStyle.Font = _boldCells ??= new Font(grid.Font, FontStyle.Bold);
         }
         grid.ResumeLayout();
     }

@@ -73,7 +73,6 @@ public sealed class ReportDialog : DpiAwareForm
                 ColumnCount = 1,
                 AutoSize = true,
                 AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                Dock = DockStyle.Fill,
                 Padding = new Padding(12, 6, 14, 8),
             };
             var box = new GroupBox
@@ -86,6 +85,9 @@ public sealed class ReportDialog : DpiAwareForm
                 Margin = new Padding(0, 0, column == 0 ? 14 : 0, 10),
             };
             box.Controls.Add(inner);
+            // The list is placed, not docked: Mono sizes an auto-sized box from a filling child's
+            // bounds and would grow it on every layout.
+            box.Layout += (_, _) => inner.Location = box.DisplayRectangle.Location;
             boxes[group] = inner;
             layout.Controls.Add(box, column, row);
         }

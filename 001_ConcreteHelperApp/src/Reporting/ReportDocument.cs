@@ -43,8 +43,9 @@ public sealed class ReportDocument : PrintDocument
         _part = _cover is null ? 0 : -1;
         _row = _page = 0;
         TurnedPages.Clear();
-        // Preview is always allowed. Real printing needs the licence.
-        if (e.PrintAction == PrintAction.PrintToPreview || _license.CanPrint) return;
+        // Preview is always allowed. Real printing needs the licence. (Mono reports every run as
+        // PrintToPrinter, so the controller is asked too.)
+        if (e.PrintAction == PrintAction.PrintToPreview || PrintController?.IsPreview == true || _license.CanPrint) return;
         e.Cancel = true;
         MessageBox.Show(
             "体験版では印刷できません。" + Environment.NewLine +
