@@ -1,4 +1,8 @@
 using ConcreteHelper.App.Dialogs;
+using ConcreteHelper.App.Dialogs.AdjustmentDialogs;
+using ConcreteHelper.App.Dialogs.FormworkDialogs;
+using ConcreteHelper.App.Dialogs.PourZoneDialogs;
+using ConcreteHelper.App.Dialogs.RebarDialogs;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Printing;
 using ConcreteHelper.App.Project;
