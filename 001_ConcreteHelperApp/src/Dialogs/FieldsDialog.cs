@@ -9,12 +9,9 @@ public class FieldsDialog : DpiAwareForm
     private sealed record Field(Control Control, string Label, Func<object?> Read, Action<object?> Set, string Hint);
 
     private readonly List<Field> _fields = [];
-    private readonly FlowLayoutPanel _columns = new()
-    {
-        Dock = DockStyle.Fill, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false,
-        Padding = new Padding(8),
-    };
-    private TableLayoutPanel _table = null!;
+    private readonly TableLayoutPanel _layout = new() { AutoSize = true, Dock = DockStyle.Fill, Padding = new Padding(12) };
+    private int _column = -2;
+    private int _row;
 
     public FieldsDialog(string title)
     {
@@ -32,7 +29,7 @@ public class FieldsDialog : DpiAwareForm
 
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Width = 96 };
         var cancel = new Button { Text = "キャンセル", DialogResult = DialogResult.Cancel, Width = 96 };
-        Controls.Add(_columns);
+        Controls.Add(_layout);
         Controls.Add(DialogButtons.Row(Array.Empty<Control>(), new Control[] { cancel, ok }));
         AcceptButton = ok;
         CancelButton = cancel;
@@ -41,8 +38,9 @@ public class FieldsDialog : DpiAwareForm
     /// <summary>続く欄を右の新しい列に置く。</summary>
     protected void NextColumn()
     {
-        _table = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Margin = new Padding(4, 0, 16, 0) };
-        _columns.Controls.Add(_table);
+        _column += 2;
+        _layout.ColumnCount = _column + 2;
+        _row = 0;
     }
 
     protected void AddSection(string title)
@@ -119,14 +117,16 @@ public class FieldsDialog : DpiAwareForm
 
     private void Place(Control control, string? label)
     {
-        int row = _table.RowCount++;
+        int row = _row++;
         if (label is null)
         {
-            _table.Controls.Add(control, 0, row);
-            _table.SetColumnSpan(control, 2);
+            _layout.Controls.Add(control, _column, row);
+            _layout.SetColumnSpan(control, 2);
             return;
         }
-        _table.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(3, 6, 8, 3) }, 0, row);
-        _table.Controls.Add(control, 1, row);
+        // Later column pairs keep a gap from the controls on their left.
+        _layout.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left,
+            Margin = new Padding(_column > 0 ? 24 : 3, 6, 8, 3) }, _column, row);
+        _layout.Controls.Add(control, _column + 1, row);
     }
 }

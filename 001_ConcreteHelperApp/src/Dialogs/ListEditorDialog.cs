@@ -20,7 +20,7 @@ public class ListEditorDialog<T> : DpiAwareForm where T : class
         ShowInTaskbar = false;
         MinimizeBox = false;
         Font = new Font("Yu Gothic UI", 9.5f);
-        Size = new Size(860, 460);
+        Size = new Size(980, 460);
         AppIcon.Apply(this);
 
         Grid = new ListGrid<T>(rows, create) { Dock = DockStyle.Fill, Padding = new Padding(8) };

@@ -16,7 +16,7 @@ public sealed class ListGrid<T> : UserControl where T : class
     {
         Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
         AllowUserToResizeRows = false, RowHeadersWidth = 24, MultiSelect = false,
-        SelectionMode = DataGridViewSelectionMode.CellSelect, EditMode = DataGridViewEditMode.EditOnEnter,
+        SelectionMode = DataGridViewSelectionMode.CellSelect, EditMode = DataGridViewEditMode.EditOnKeystrokeOrF2,
         BackgroundColor = SystemColors.Window,
     };
     private readonly FlowLayoutPanel _buttons = new()
@@ -47,11 +47,12 @@ public sealed class ListGrid<T> : UserControl where T : class
             e.Value = "";
             e.FormattingApplied = true;
         };
-        _grid.CellClick += (_, e) =>
+        _grid.CellClick += (_, e) => { if (e.RowIndex >= 0) Pick(_grid.Rows[e.RowIndex].Cells[e.ColumnIndex]); };
+        _grid.KeyDown += (_, e) =>
         {
-            if (e.RowIndex < 0 || _grid.Rows[e.RowIndex].Cells[e.ColumnIndex] is not { Value: Color color } cell) return;
-            using var picker = new ColorDialog { Color = color, FullOpen = true };
-            if (picker.ShowDialog(FindForm()) == DialogResult.OK) cell.Value = picker.Color;
+            if (e.KeyCode is not (Keys.F4 or Keys.Space) || _grid.CurrentCell is not { ReadOnly: true } cell) return;
+            Pick(cell);
+            e.Handled = true;
         };
         Controls.Add(_grid);
         Controls.Add(_buttons);
@@ -115,7 +116,9 @@ public sealed class ListGrid<T> : UserControl where T : class
         Action<T, TValue> set, int width = 120)
     {
         var list = choices.ToList();
-        var column = new DataGridViewComboBoxColumn { FlatStyle = FlatStyle.Flat, DisplayStyleForCurrentCellOnly = true };
+        // The cell is read-only and a click opens the choices as a menu, which behaves the same
+        // under every runtime where the grid's own drop-down editing does not.
+        var column = new DataGridViewComboBoxColumn { ReadOnly = true, FlatStyle = FlatStyle.Flat, Tag = list.Select(c => c.Text).ToList() };
         column.Items.AddRange(list.Select(c => (object)c.Text).ToArray());
         Add(column, width, new Column(header,
             x => list.FirstOrDefault(c => EqualityComparer<TValue>.Default.Equals(c.Value, get(x))).Text ?? list[0].Text,
@@ -203,7 +206,9 @@ public sealed class ListGrid<T> : UserControl where T : class
     {
         int index = _grid.Rows.Add();
         Show(_grid.Rows[index], item, readOnlyOnly: false);
-        if (select) _grid.CurrentCell = _grid.Rows[index].Cells[0];
+        if (!select) return;
+        _grid.CurrentCell = _grid.Rows[index].Cells[0];
+        _grid.Focus();
     }
 
     private void Show(DataGridViewRow row, T item, bool readOnlyOnly)
@@ -227,9 +232,27 @@ public sealed class ListGrid<T> : UserControl where T : class
         _grid.CurrentCell = rb.Cells[cell.ColumnIndex];
     }
 
+    /// <summary>選択肢の欄なら選択肢のメニューを、色の欄なら色の選択を開く。</summary>
+    private void Pick(DataGridViewCell cell)
+    {
+        if (cell.Value is Color color)
+        {
+            using var picker = new ColorDialog { Color = color, FullOpen = true };
+            if (picker.ShowDialog(FindForm()) == DialogResult.OK) cell.Value = picker.Color;
+            return;
+        }
+        if (cell.OwningColumn.Tag is not List<string> choices) return;
+        var menu = new ContextMenuStrip();
+        foreach (var text in choices)
+            menu.Items.Add(new ToolStripMenuItem(text, null, (_, _) => cell.Value = text) { Checked = text == (string?)cell.Value });
+        menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
+        var rect = _grid.GetCellDisplayRectangle(cell.ColumnIndex, cell.RowIndex, false);
+        menu.Show(_grid, new Point(rect.Left, rect.Bottom));
+    }
+
     private void AddButton(string text, Action click)
     {
-        var button = new Button { Text = text, Width = 110, Margin = new Padding(6, 3, 3, 3) };
+        var button = new Button { Text = text, AutoSize = true, MinimumSize = new Size(110, 0), Margin = new Padding(6, 3, 3, 3) };
         button.Click += (_, _) => click();
         _buttons.Controls.Add(button);
     }

@@ -2,24 +2,24 @@ using ConcreteHelper.Quantity;
 
 namespace ConcreteHelper.App.Model;
 
-/// <summary>物件ごとの鉄筋の設定（継手・定着の係数、かぶり、補強筋、割増率）。</summary>
+/// <summary>
+/// 物件ごとの鉄筋の設定（継手・定着の係数、かぶり、補強筋、割増率）。係数の既定は RebarRules の既定と同じ。
+/// </summary>
 public sealed class RebarSettings
 {
-    private static readonly RebarRules Standard = new();
-
     public Guid DefaultSteelId { get; set; }
     /// <summary>重ね継手の長さ（d の倍数）。</summary>
-    public double LapFactor { get; set; } = Standard.LapFactor;
-    public double AnchorFactor { get; set; } = Standard.AnchorFactor;
-    public double HookFactor { get; set; } = Standard.HookFactor;
+    public double LapFactor { get; set; } = 40;
+    public double AnchorFactor { get; set; } = 35;
+    public double HookFactor { get; set; } = 6;
     /// <summary>横筋の継手の間隔（m）。D13 以下 / それより太い径。</summary>
-    public double GeneralSmallPitchM { get; set; } = Standard.GeneralSmallPitchM;
-    public double GeneralLargePitchM { get; set; } = Standard.GeneralLargePitchM;
+    public double GeneralSmallPitchM { get; set; } = 6;
+    public double GeneralLargePitchM { get; set; } = 7;
     /// <summary>この径（mm）以上は圧接。0 は圧接なし。</summary>
-    public double WeldFromDMm { get; set; } = Standard.WeldFromDMm;
-    public double ShearEndZoneFactor { get; set; } = Standard.ShearEndZoneFactor;
+    public double WeldFromDMm { get; set; }
+    public double ShearEndZoneFactor { get; set; } = 1.5;
     public StructureType Structure { get; set; } = StructureType.Frame;
-    public double BeamEndRatio { get; set; } = Standard.BeamEndRatio;
+    public double BeamEndRatio { get; set; } = 0.25;
     public bool CountWallExtraBars { get; set; } = true;
     public RebarWallExtra WallExtra { get; set; } = RebarWallExtra.Standard;
     public bool CountOpeningBars { get; set; } = true;
