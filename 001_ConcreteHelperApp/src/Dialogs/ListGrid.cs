@@ -36,8 +36,8 @@ public sealed class ListGrid<T> : UserControl where T : class
         _create = create;
         AddButton("追加(&A)", () => AddRow(_create(), true));
         AddButton("削除(&D)", () => { if (_grid.CurrentRow is { } r) _grid.Rows.Remove(r); });
-        AddButton("上へ(&U)", () => Move(-1));
-        AddButton("下へ(&N)", () => Move(1));
+        AddButton("上へ(&U)", () => MoveRow(-1));
+        AddButton("下へ(&N)", () => MoveRow(1));
         _grid.DataError += (_, e) => e.ThrowException = false;
         // Colour cells show their colour and no text; a click opens the colour picker.
         _grid.CellFormatting += (_, e) =>
@@ -219,7 +219,7 @@ public sealed class ListGrid<T> : UserControl where T : class
     }
 
     /// <summary>Rows swap their cell values and items, so typed but unread text moves with its row.</summary>
-    private void Move(int step)
+    private void MoveRow(int step)
     {
         if (_grid.CurrentCell is not { } cell) return;
         int a = cell.RowIndex, b = a + step;
