@@ -47,7 +47,7 @@ public sealed class ListGrid<T> : UserControl where T : class
             e.Value = "";
             e.FormattingApplied = true;
         };
-        _grid.CellClick += (_, e) => { if (e.RowIndex >= 0) Pick(_grid.Rows[e.RowIndex].Cells[e.ColumnIndex]); };
+        _grid.CellClick += (_, e) => { if (e.RowIndex >= 0 && e.ColumnIndex >= 0) Pick(_grid.Rows[e.RowIndex].Cells[e.ColumnIndex]); };
         _grid.KeyDown += (_, e) =>
         {
             if (e.KeyCode is not (Keys.F4 or Keys.Space) || _grid.CurrentCell is not { ReadOnly: true } cell) return;
@@ -63,7 +63,7 @@ public sealed class ListGrid<T> : UserControl where T : class
     {
         if (_grid.CurrentRow is not { Tag: T item } row) return;
         action(item);
-        Show(row, item, readOnlyOnly: true);
+        Fill(row, item, readOnlyOnly: true);
     });
 
     public void AddText(string header, Func<T, string> get, Action<T, string> set, bool required = true, int width = 140)
@@ -73,14 +73,14 @@ public sealed class ListGrid<T> : UserControl where T : class
 
     public void AddNumber(string header, Func<T, double> get, Action<T, double> set, Func<double, bool>? valid = null,
         string hint = "数値を入力してください。", int width = 90)
-        => Add(Numeric(), width, new Column(header, x => Show(get(x)),
+        => Add(Numeric(), width, new Column(header, x => Format(get(x)),
             c => NumberInput.TryParse(Convert.ToString(c) ?? "", out var v) && (valid?.Invoke(v) ?? true) ? v : CellInput.Invalid,
             (x, v) => set(x, (double)v!), hint));
 
     /// <summary>空欄は null（未設定）。</summary>
     public void AddOptionalNumber(string header, Func<T, double?> get, Action<T, double?> set, Func<double, bool> valid,
         string hint, int width = 90)
-        => Add(Numeric(), width, new Column(header, x => get(x) is { } v ? Show(v) : "",
+        => Add(Numeric(), width, new Column(header, x => get(x) is { } v ? Format(v) : "",
             c => (Convert.ToString(c) ?? "").Trim().Length == 0 ? null
                 : NumberInput.TryParse(Convert.ToString(c) ?? "", out var v) && valid(v) ? v : CellInput.Invalid,
             (x, v) => set(x, (double?)v), hint));
@@ -96,7 +96,7 @@ public sealed class ListGrid<T> : UserControl where T : class
     /// </summary>
     public void AddAmount(string header, Func<T, double> get, Func<T, string> formula, Action<T, double, string> set,
         int width = 110)
-        => Add(Numeric(), width, new Column(header, x => formula(x).Length > 0 ? formula(x) : Show(get(x)),
+        => Add(Numeric(), width, new Column(header, x => formula(x).Length > 0 ? formula(x) : Format(get(x)),
             c =>
             {
                 string text = (Convert.ToString(c) ?? "").Trim();
@@ -200,18 +200,18 @@ public sealed class ListGrid<T> : UserControl where T : class
         DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleRight },
     };
 
-    private static string Show(double value) => value.ToString("0.###");
+    private static string Format(double value) => value.ToString("0.###");
 
     private void AddRow(T item, bool select)
     {
         int index = _grid.Rows.Add();
-        Show(_grid.Rows[index], item, readOnlyOnly: false);
+        Fill(_grid.Rows[index], item, readOnlyOnly: false);
         if (!select) return;
         _grid.CurrentCell = _grid.Rows[index].Cells[0];
         _grid.Focus();
     }
 
-    private void Show(DataGridViewRow row, T item, bool readOnlyOnly)
+    private void Fill(DataGridViewRow row, T item, bool readOnlyOnly)
     {
         row.Tag = item;
         for (int i = 0; i < _columns.Count; i++)
