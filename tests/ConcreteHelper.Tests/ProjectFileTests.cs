@@ -44,11 +44,10 @@ public class ProjectFileTests
         Add("大梁 400×600", ShapeKind.Band, "2F", At(0, 7000), At(12000, 7000));
         Add("大梁 400×600", ShapeKind.Band, "2F", At(0, 0), At(0, 7000));
         Add("大梁 400×600", ShapeKind.Band, "2F", At(12000, 0), At(12000, 7000));
-        var slab = Add("スラブ t=150", ShapeKind.Rectangle, "2F", [.. MemberGeometry.RectangleCorners(At(0, 0), At(12000, 7000), cal)]);
+        Add("スラブ t=150", ShapeKind.Rectangle, "2F", [.. MemberGeometry.RectangleCorners(At(0, 0), At(12000, 7000), cal)]);
         var opening = Add("スラブ t=150", ShapeKind.Rectangle, "2F", [.. MemberGeometry.RectangleCorners(At(1500, 4500), At(3000, 5500), cal)]);
         opening.Name = p.NextVoidName();
         opening.IsVoid = true;
-        opening.ParentMemberId = slab.Id;
         return p;
     }
 

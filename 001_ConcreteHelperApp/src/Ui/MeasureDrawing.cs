@@ -78,19 +78,9 @@ public static class MeasureDrawing
     private static (string Name, Color Color, int Order) StyleOf(ConcreteProject project, Member member, DrawingColorBy colorBy)
     {
         if (colorBy == DrawingColorBy.PourZone)
-            return project.PourZoneOf(member) is { } zone ? (zone.Name, ZoneColor(project, zone), zone.Order) : ("（区画なし）", Color.Gray, int.MaxValue);
+            return project.PourZoneOf(member) is { } zone ? (zone.Name, zone.Color, zone.Order) : ("（区画なし）", Color.Gray, int.MaxValue);
         return project.FindKind(member.KindId) is { } kind ? (kind.Name, kind.Color, kind.Priority) : ("（種別なし）", Color.Gray, int.MaxValue);
     }
-
-    private static readonly Color[] ZonePalette =
-    [
-        Color.FromArgb(214, 64, 58), Color.FromArgb(40, 110, 210), Color.FromArgb(38, 150, 88),
-        Color.FromArgb(226, 132, 40), Color.FromArgb(150, 80, 190), Color.FromArgb(60, 175, 205),
-    ];
-
-    /// <summary>A zone's colour, picked from its place in the zone order.</summary>
-    private static Color ZoneColor(ConcreteProject project, PourZone zone)
-        => ZonePalette[Math.Max(0, project.OrderedPourZones.ToList().IndexOf(zone)) % ZonePalette.Length];
 
     /// <summary>凡例を右上に描く。</summary>
     private static void DrawLegend(Graphics g, List<(string Name, Color Color)> entries, float scale, int width)
