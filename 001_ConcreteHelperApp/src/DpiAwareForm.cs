@@ -12,4 +12,21 @@ public class DpiAwareForm : Form
         AutoScaleDimensions = new SizeF(96F, 96F);
         AutoScaleMode = AutoScaleMode.Dpi;
     }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        // Buttons keep their written size but grow to their text: where the UI font is missing
+        // (e.g. under Mono) a taller fallback font would otherwise wrap the text out of sight.
+        GrowButtons(Controls);
+        base.OnLoad(e);
+    }
+
+    private static void GrowButtons(Control.ControlCollection controls)
+    {
+        foreach (Control c in controls)
+        {
+            if (c is Button button) button.AutoSize = true;
+            GrowButtons(c.Controls);
+        }
+    }
 }
