@@ -1,4 +1,5 @@
 using ConcreteHelper.App.Dialogs;
+using ConcreteHelper.App.Dialogs.MeasureDrawingDialogs;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Printing;
 using ConcreteHelper.App.Project;

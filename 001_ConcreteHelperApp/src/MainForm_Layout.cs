@@ -148,6 +148,7 @@ public sealed partial class MainForm
     /// <summary>Puts another project in the window, e.g. after New or Open.</summary>
     private void SetProject(ConcreteProject project)
     {
+        _spotList?.Close();
         _project = project;
         _calculator = new QuantityCalculator(project);
         _canvas.Project = project;

@@ -21,7 +21,7 @@ public static class ToolbarStyle
     /// Square corners keep the flat look.
     /// </summary>
     private static readonly ToolStripProfessionalRenderer SharedRenderer =
-        new(new BlueColorTable()) { RoundedEdges = false };
+        new ConcreteHelper.App.Pdf.SplitButtonCheckRenderer(new BlueColorTable()) { RoundedEdges = false };
 
     private sealed class BlueColorTable : ProfessionalColorTable
     {

@@ -10,6 +10,8 @@ namespace ConcreteHelper.App.Pdf;
 /// </summary>
 public sealed class SplitButtonCheckRenderer : ToolStripProfessionalRenderer
 {
+    public SplitButtonCheckRenderer(ProfessionalColorTable colors) : base(colors) { }
+
     protected override void OnRenderSplitButtonBackground(ToolStripItemRenderEventArgs e)
     {
         // Only split buttons whose Tag is the boxed value true get the checked colours. Any other

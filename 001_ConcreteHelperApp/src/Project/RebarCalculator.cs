@@ -302,7 +302,7 @@ public sealed class RebarCalculator
         {
             // Only openings that belong to no parent are tested against slabs, since openings that
             // belong to a wall are deducted from that wall instead.
-            if (!m.IsVoid || m.ParentMemberId != Guid.Empty) continue;
+            if (!m.IsVoid || m.ParentMemberId is { } parent && parent != Guid.Empty) continue;
             List<Pt> o = MemberGeometry.OutlineMm(m, cal);
             if (o.Count < 3 || !PlanOverlaps(slabOutline, o)) continue;
             var (ob, ot) = MemberGeometry.AbsoluteLevels(m, _project.FindFloor(m.FloorId));
