@@ -26,6 +26,7 @@ public sealed class PdfCanvas : ScrollableControl
     private SnapKind? _snap;
     private Point? _panFrom;
     private Point _panScroll;
+    private Point _lastPress;
 
     public PdfCanvas()
     {
@@ -433,6 +434,10 @@ public sealed class PdfCanvas : ScrollableControl
         base.OnMouseDown(e);
         Focus();
         if (Document is null) return;
+        // A second press counts as a double click only on the spot of the first one.
+        var near = Math.Abs(e.X - _lastPress.X) <= 4 && Math.Abs(e.Y - _lastPress.Y) <= 4;
+        _lastPress = e.Location;
+        e = new MouseEventArgs(e.Button, e.Clicks >= 2 && near ? 2 : 1, e.X, e.Y, e.Delta);
         if (e.Button == MouseButtons.Middle) { _panFrom = e.Location; _panScroll = new Point(-AutoScrollPosition.X, -AutoScrollPosition.Y); return; }
         if (_pick is null) { PageClicked?.Invoke(ToPage(e.Location), e); return; }
         if (e.Button == MouseButtons.Right) { TakeBack(); return; }
