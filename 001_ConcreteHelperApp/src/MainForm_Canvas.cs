@@ -82,8 +82,7 @@ public sealed partial class MainForm
         _canvas.CancelPick();
         _mode = mode;
         UpdateModeButtons();
-        SetHint(ModeTips[mode]);
-        if (mode == DrawMode.Select) return;
+        if (mode == DrawMode.Select) { SetHint(ModeTips[mode]); return; }
         _faceButton.Checked = false;
         SetSpotMode(false);
         StartDraw();
