@@ -120,9 +120,11 @@ public sealed class PdfCanvas : ScrollableControl
         double bestArea = double.MaxValue;
         foreach (var m in VisibleMembers.Where(filter ?? (_ => true)))
         {
-            var outline = OutlineOf(m);
-            double area = outline.Count >= 3 ? Math.Abs(Area(outline)) : 0;
-            bool hit = outline.Count >= 3 && Inside(outline, p) || Near(outline.Count >= 3 ? outline : m.Points, p, outline.Count >= 3);
+            var outline = OutlineOf(m).Select(P).ToList();
+            bool closed = outline.Count >= 3;
+            bool hit = closed ? PolygonMath.Touches(outline, P(p), Tolerance)
+                : Enumerable.Range(0, Math.Max(0, m.Points.Count - 1)).Any(i => DistanceToSegment(p, m.Points[i], m.Points[i + 1]) <= Tolerance);
+            double area = closed ? PolygonMath.Area(outline) : 0;
             if (hit && area < bestArea) { best = m; bestArea = area; }
         }
         return best;
@@ -136,37 +138,9 @@ public sealed class PdfCanvas : ScrollableControl
         return null;
     }
 
-    public static double DistanceToSegment(PointF p, PointF a, PointF b)
-    {
-        double dx = b.X - a.X, dy = b.Y - a.Y, len2 = dx * dx + dy * dy;
-        double t = len2 < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((p.X - a.X) * dx + (p.Y - a.Y) * dy) / len2));
-        double x = a.X + t * dx - p.X, y = a.Y + t * dy - p.Y;
-        return Math.Sqrt(x * x + y * y);
-    }
+    public static double DistanceToSegment(PointF p, PointF a, PointF b) => PolygonMath.DistanceToSegment(P(a), P(b), P(p));
 
-    public static bool Inside(IReadOnlyList<PointF> poly, PointF p)
-    {
-        bool inside = false;
-        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
-            if ((poly[i].Y > p.Y) != (poly[j].Y > p.Y)
-                && p.X < (poly[j].X - poly[i].X) * (p.Y - poly[i].Y) / (poly[j].Y - poly[i].Y) + poly[i].X)
-                inside = !inside;
-        return inside;
-    }
-
-    private bool Near(IReadOnlyList<PointF> line, PointF p, bool closed)
-    {
-        for (int i = 0; i + 1 < line.Count + (closed ? 1 : 0); i++)
-            if (DistanceToSegment(p, line[i], line[(i + 1) % line.Count]) <= Tolerance) return true;
-        return false;
-    }
-
-    private static double Area(IReadOnlyList<PointF> poly)
-    {
-        double a = 0;
-        for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++) a += (poly[j].X + poly[i].X) * (poly[j].Y - poly[i].Y);
-        return a / 2;
-    }
+    private static Pt P(PointF p) => new(p.X, p.Y);
 
     private static double Distance(PointF a, PointF b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
