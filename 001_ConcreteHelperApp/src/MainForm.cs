@@ -1,6 +1,7 @@
 using ConcreteHelper.App.Dialogs;
 using ConcreteHelper.App.Dialogs.AdjustmentDialogs;
 using ConcreteHelper.App.Dialogs.FormworkDialogs;
+using ConcreteHelper.App.Dialogs.MeasureDrawingDialogs;
 using ConcreteHelper.App.Dialogs.PourZoneDialogs;
 using ConcreteHelper.App.Dialogs.RebarDialogs;
 using ConcreteHelper.App.Import;
