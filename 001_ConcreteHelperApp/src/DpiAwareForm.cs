@@ -18,6 +18,15 @@ public class DpiAwareForm : Form
         // Buttons keep their written size but grow to their text: where the UI font is missing
         // (e.g. under Mono) a taller fallback font would otherwise wrap the text out of sight.
         GrowButtons(Controls);
+        // An auto-sized form sizes itself by its filling child under Mono, so that child is made as
+        // wide as the bars docked above or below it (e.g. the button row).
+        if (AutoSize)
+        {
+            int widest = Controls.Cast<Control>().Where(c => c.Dock is DockStyle.Top or DockStyle.Bottom)
+                .Select(c => c.PreferredSize.Width).DefaultIfEmpty(0).Max();
+            foreach (Control c in Controls)
+                if (c.Dock == DockStyle.Fill && c.MinimumSize.Width < widest) c.MinimumSize = new Size(widest, c.MinimumSize.Height);
+        }
         base.OnLoad(e);
     }
 

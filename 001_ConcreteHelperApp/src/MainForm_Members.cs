@@ -30,6 +30,8 @@ public sealed partial class MainForm
         _toolBar.Items.Add(new ToolStripSeparator());
         _toolBar.Items.Add(new ToolStripLabel("テンプレート:"));
         _toolBar.Items.Add(_templateBox);
+        // The hosted combo box takes the window's font, so its Japanese items render like the rest.
+        _templateBox.Font = Font;
         _toolBar.Items.Add(_spotButton);
         _spotButton.ButtonClick += (_, _) => SetSpotMode(_spotButton.Tag is not true);
         _spotButton.DropDownOpening += (_, _) => FillSpotMenu();
