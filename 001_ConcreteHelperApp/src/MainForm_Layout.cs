@@ -152,8 +152,8 @@ public sealed partial class MainForm
         _project = project;
         _calculator = new QuantityCalculator(project);
         _canvas.Project = project;
+        _canvas.Calculator = _calculator;
         ShowDrawing(project.Drawings.FirstOrDefault(), 0);
-        UpdateTitle();
     }
 
     /// <summary>Every edit of the project ends here: dirty flag, fresh quantities, redraw.</summary>
@@ -167,7 +167,6 @@ public sealed partial class MainForm
     /// <summary>Redraws the canvas and refreshes the lists and tables from the project.</summary>
     private void RefreshAll()
     {
-        _canvas.Calculator = _calculator;
         _canvas.Invalidate();
         RefreshSidePanel();
         RefreshBottomTabs();

@@ -41,10 +41,7 @@ public class ListEditorDialog<T> : DpiAwareForm where T : class
                 e.Cancel = true;
                 return;
             }
-            var items = Grid.Apply();
-            _target.Clear();
-            _target.AddRange(items);
-            for (int i = 0; i < items.Count; i++) _order?.Invoke(items[i], i);
+            Grid.ApplyTo(_target, _order);
         }
         base.OnFormClosing(e);
     }

@@ -166,17 +166,18 @@ public sealed class ListGrid<T> : UserControl where T : class
     }
 
     /// <summary>Verify が通ったあとで呼ぶ。欄の値を項目へ書き、行の順に返す。</summary>
-    public List<T> Apply()
+    /// <summary>Writes the rows into their items and puts them in target in the grid's order, numbered by order.</summary>
+    public void ApplyTo(List<T> target, Action<T, int>? order)
     {
-        List<T> result = [];
+        target.Clear();
         foreach (DataGridViewRow row in _grid.Rows)
         {
             var item = (T)row.Tag;
             for (int i = 0; i < _columns.Count; i++)
                 if (_columns[i] is { Read: { } read, Set: { } set }) set(item, read(row.Cells[i].Value));
-            result.Add(item);
+            order?.Invoke(item, target.Count);
+            target.Add(item);
         }
-        return result;
     }
 
     protected override void OnLoad(EventArgs e)

@@ -161,18 +161,17 @@ public sealed class PdfCanvas : ScrollableControl
 
     private double Angle => RotateWithSkew && Calibration is { } c ? c.RotationRad : 0;
 
-    private PointF Turn(PointF p, double angle)
-    {
-        double c = Math.Cos(angle), s = Math.Sin(angle);
-        return new PointF((float)(p.X * c + p.Y * s), (float)(-p.X * s + p.Y * c));
-    }
+    /// <summary>Page to turned view coordinates: the calibration's own skew rotation, when the view turns.</summary>
+    private PointF Turn(PointF p) => RotateWithSkew && Calibration is { } c ? c.Rotate(p) : p;
+
+    private PointF TurnBack(PointF p) => RotateWithSkew && Calibration is { } c ? c.RotateBack(p) : p;
 
     /// <summary>The turned page's bounding box in points.</summary>
     private RectangleF Extent()
     {
         var size = Document?.PageSizes[PageIndex] ?? new SizeF(1, 1);
         var pts = new[] { new PointF(0, 0), new PointF(size.Width, 0), new PointF(size.Width, size.Height), new PointF(0, size.Height) }
-            .Select(p => Turn(p, Angle)).ToList();
+            .Select(Turn).ToList();
         float x = pts.Min(p => p.X), y = pts.Min(p => p.Y);
         return new RectangleF(x, y, pts.Max(p => p.X) - x, pts.Max(p => p.Y) - y);
     }
@@ -188,7 +187,7 @@ public sealed class PdfCanvas : ScrollableControl
 
     public PointF ToView(PointF page)
     {
-        var t = Turn(page, Angle);
+        var t = Turn(page);
         var o = Origin();
         return new PointF((float)(t.X * Scale + o.X), (float)(t.Y * Scale + o.Y));
     }
@@ -196,7 +195,7 @@ public sealed class PdfCanvas : ScrollableControl
     public PointF ToPage(PointF view)
     {
         var o = Origin();
-        return Turn(new PointF((float)((view.X - o.X) / Scale), (float)((view.Y - o.Y) / Scale)), -Angle);
+        return TurnBack(new PointF((float)((view.X - o.X) / Scale), (float)((view.Y - o.Y) / Scale)));
     }
 
     private void UpdateExtent()

@@ -28,9 +28,9 @@ public static class ProjectFile
             Project = project,
             Drawings = project.Drawings.Select(d => new DrawingData(d.Id, d.DisplayName, d.Bytes)).ToList(),
             Calibrations = project.Drawings
-                .SelectMany(d => Enumerable.Range(0, d.PageCount).Select(p => (d, p)))
-                .Where(x => project.TryGetCalibration(x.d, x.p) is not null)
-                .Select(x => new CalibrationData(x.d.Id, x.p, project.TryGetCalibration(x.d, x.p)!)).ToList(),
+                .SelectMany(d => Enumerable.Range(0, d.PageCount)
+                    .Select(p => project.TryGetCalibration(d, p) is { } c ? new CalibrationData(d.Id, p, c) : null))
+                .OfType<CalibrationData>().ToList(),
             Members = project.Members.ToList(),
         };
         // Serialized in full before the file is touched, so a failure leaves the old file whole.

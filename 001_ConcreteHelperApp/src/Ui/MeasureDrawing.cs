@@ -8,7 +8,7 @@ namespace ConcreteHelper.App.Ui;
 
 /// <summary>
 /// 計測図: PDF のページに、拾った部材を部位種別（または打設区画）の色で重ねた絵。
-/// 画面の表示と印刷・PDF 書き出しが同じ描画を使う。
+/// 印刷・プレビュー・PDF 書き出しと打設区画の表示が同じ描画を使う。
 /// </summary>
 public static class MeasureDrawing
 {

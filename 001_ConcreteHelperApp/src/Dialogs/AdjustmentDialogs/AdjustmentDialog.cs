@@ -85,17 +85,10 @@ public sealed class AdjustmentDialog : DpiAwareForm
                 e.Cancel = true;
                 return;
             }
-            Store(_project.ConcreteAdjustments, _concrete.Apply(), (a, i) => a.Order = i);
-            Store(_project.FormworkAdjustments, _formwork.Apply(), (a, i) => a.Order = i);
-            Store(_project.RebarAdjustments, _rebar.Apply(), (a, i) => a.Order = i);
+            _concrete.ApplyTo(_project.ConcreteAdjustments, (a, i) => a.Order = i);
+            _formwork.ApplyTo(_project.FormworkAdjustments, (a, i) => a.Order = i);
+            _rebar.ApplyTo(_project.RebarAdjustments, (a, i) => a.Order = i);
         }
         base.OnFormClosing(e);
-    }
-
-    private static void Store<T>(List<T> target, List<T> items, Action<T, int> order)
-    {
-        target.Clear();
-        target.AddRange(items);
-        for (int i = 0; i < items.Count; i++) order(items[i], i);
     }
 }
