@@ -3,6 +3,7 @@ using ConcreteHelper.App.Dialogs;
 using ConcreteHelper.App.Dialogs.AdjustmentDialogs;
 using ConcreteHelper.App.Dialogs.RebarDialogs;
 using ConcreteHelper.App.Model;
+using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Project;
 
 namespace ConcreteHelper.Tests;
@@ -76,6 +77,26 @@ public class SettingsTests
         Assert.Equal(3.6, row.AdjustmentM3, 9);
         // (10 + 3.6) × 1.03 = 14.008, rounded up to 14.5.
         Assert.Equal(14.5, row.OrderM3, 6);
+    }
+
+    [Fact]
+    public void MemberGivenAZoneInTheMemberDialogIsCountedInThatZone()
+    {
+        var project = ProjectWithTenCubicMetres();
+        var zone = new PourZone { Name = "1工区" };
+        project.PourZones.Add(zone);
+        var member = project.Members[0];
+        member.Name = "C1";
+        // As 編集 > 選択中の部材を編集 does: the dialog edits a copy, which OK copies back.
+        var copy = member.Clone();
+
+        var result = Run(new MemberDialog(copy, project, new PageCalibration()),
+            d => Find<ComboBox>(d).First(c => c.Items.Contains(zone)).SelectedItem = zone, DialogResult.OK);
+        member.CopyPropertiesFrom(copy);
+
+        Assert.Equal(DialogResult.OK, result);
+        var row = Assert.Single(QuantitySummary.ByPourZone(project, new QuantityCalculator(project)));
+        Assert.Equal(("1工区", 10.0), (row.Zone, Math.Round(row.NetM3, 6)));
     }
 
     [Fact]

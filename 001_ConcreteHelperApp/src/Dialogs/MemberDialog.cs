@@ -151,6 +151,7 @@ public sealed partial class MemberDialog : DpiAwareForm
         RefreshFloorHeight();
         _basis.SelectedIndexChanged += (_, _) => UpdateResult();
         _align.SelectedIndexChanged += (_, _) => UpdateResult();
+        _pourZone.SelectedIndexChanged += (_, _) => UpdateResult();
         _formworkType.SelectedIndexChanged += (_, _) => RefreshBottomDefault();
 
         // One call after all handlers are attached fills the result and sets the OK state for the
