@@ -130,6 +130,7 @@ public sealed partial class MainForm
         }
         if (!_license.IsPurchased && _canvas.PageIndex > 0)
         {
+            SetHint(TrialPageMessage);
             _ = LicenseUi.OfferPurchaseAsync(this, _license, feature, TrialPageMessage);
             return false;
         }
@@ -287,6 +288,7 @@ public sealed partial class MainForm
             {
                 MessageBox.Show(this, "2 点の建物座標が同じか、図面上の 2 点が近すぎるため、向きが決まりません。\n離れた 2 点を選び直してください。",
                     "位置合わせ", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                SetHint(ModeTips[DrawMode.Select]);
                 return;
             }
             CalibrationEdited("位置合わせを設定しました。このページは建物座標でほかのページと重なります。");

@@ -31,6 +31,12 @@ public class CalibrationTests
         Near(new PointF(0, -2500), cal.ToMm(below));
         Near(below, cal.FromMm(cal.ToMm(below)!.Value));
         Assert.Equal(2500, cal.DistanceMm(new PointF(0, 0), below)!.Value, 0.01);
+
+        // Picked right to left, the same line gives the same skew and the same mm.
+        var reversed = new PageCalibration { ReferenceX = cal.ReferenceX, ReferenceY = cal.ReferenceY };
+        reversed.SetSkew(new PointF(400, 300), new PointF(0, 0));
+        Assert.Equal(cal.RotationRad, reversed.RotationRad, 9);
+        Near(cal.ToMm(below)!.Value, reversed.ToMm(below));
     }
 
     [Fact]

@@ -16,10 +16,13 @@ public sealed class PageCalibration
     public CalibrationReference? ReferenceY { get; set; }
     public PageAlignment? Alignment { get; set; }
 
-    /// <summary>Skew angle of the horizontal line in page coordinates (Y down); 0 without skew.</summary>
+    /// <summary>
+    /// Skew angle of the horizontal line in page coordinates (Y down), in (−90°, 90°] whichever end
+    /// was picked first; 0 without skew.
+    /// </summary>
     [JsonIgnore]
     public double RotationRad => SkewA is { } a && SkewB is { } b && (a.X != b.X || a.Y != b.Y)
-        ? Math.Atan2(b.Y - a.Y, b.X - a.X) : 0;
+        ? (Math.Atan2(b.Y - a.Y, b.X - a.X) is var r && r > Math.PI / 2 ? r - Math.PI : r <= -Math.PI / 2 ? r + Math.PI : r) : 0;
 
     /// <summary>At least one reference length is set. A missing axis takes the other axis's scale.</summary>
     [JsonIgnore]
