@@ -153,6 +153,13 @@ public static class QuantityEngine
                     Attribute(member.Prism.Id, intersected,
                         activeVoids.Select(v => (v.Prism.Id, v.Paths)), thickness, overlaps);
                     paths = Clipper.Difference(paths, voidCombined, FillRule.NonZero);
+                    // As with overlaps, a strip of the member narrower than the tolerance left along
+                    // a void's edge goes: eroded by half the tolerance, it vanishes before the rest
+                    // grows back.
+                    double half = options.ToleranceMm / 2 * Scale;
+                    if (half > 0)
+                        paths = Clipper.InflatePaths(Clipper.InflatePaths(paths, -half, JoinType.Miter, EndType.Polygon, 2.0),
+                            half, JoinType.Miter, EndType.Polygon, 2.0);
                 }
             }
 

@@ -1,3 +1,5 @@
+using System.Reflection;
+using ConcreteHelper.App;
 using ConcreteHelper.App.Forms;
 using ConcreteHelper.App.Model;
 using ConcreteHelper.App.Pdf;
@@ -88,6 +90,30 @@ public class MemberTests
     {
         var (wall, _) = WallWithOpening(Calibrated());
         Assert.Equal(6 * 0.18 * 3 - 0.9 * 2.0 * 0.18, new QuantityCalculator(_project).Of(wall).NetM3, 6);
+    }
+
+    [Fact]
+    public void WallOpeningOnTurnedPageTakesItsFacesOffTheFormworkWhereverItLies()
+    {
+        // A page at 1:100 turned by 1°; a wall 200 thick, 5400 long, 3000 high drawn along its grid.
+        var cal = _project.GetOrCreateCalibration(_doc, 0);
+        cal.SetSkew(new PointF(100, 100), new PointF(499.93908f, 106.98096f));
+        cal.SetReference(CalibrationAxis.X, cal.SkewA!.Value, cal.SkewB!.Value, 400 * PaperUnit.MmPerPt * 100);
+        var wall = Add("壁", ShapeKind.Band, [new PointF(150, 200), new PointF(303.04761f, 202.67144f)], 3000);
+        wall.WidthMm = 200;
+        var opening = Add("壁", ShapeKind.Band, [], 1100, isVoid: true);
+        (opening.ParentMemberId, opening.OpeningWidthMm, opening.LevelMm) = (wall.Id, 1650, 900);
+        var place = typeof(MainForm).GetMethod("PlaceOpening", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        foreach (var offset in new[] { 300.0, 1700, 2500 })
+        {
+            opening.OffsetMm = offset;
+            place.Invoke(null, [opening, wall, cal]);
+            var calculator = new QuantityCalculator(_project);
+            Assert.Equal(5.4 * 0.2 * 3 - 1.65 * 1.1 * 0.2, calculator.Of(wall).NetM3, 4);
+            // Both faces and ends (33.6 m²) lose 1.65 × 1.1 twice and gain the jambs and head.
+            Assert.Equal(33.6 - 2 * 1.65 * 1.1 + 2 * 0.2 * 1.1 + 1.65 * 0.2, calculator.FormworkOf(wall).TotalM2, 3);
+        }
     }
 
     [Fact]
