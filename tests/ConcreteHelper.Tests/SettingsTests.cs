@@ -5,6 +5,7 @@ using ConcreteHelper.App.Dialogs.RebarDialogs;
 using ConcreteHelper.App.Model;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.App.Project;
+using ConcreteHelper.App.Reporting;
 
 namespace ConcreteHelper.Tests;
 
@@ -97,6 +98,28 @@ public class SettingsTests
         Assert.Equal(DialogResult.OK, result);
         var row = Assert.Single(QuantitySummary.ByPourZone(project, new QuantityCalculator(project)));
         Assert.Equal(("1工区", 10.0), (row.Zone, Math.Round(row.NetM3, 6)));
+    }
+
+    [Fact]
+    public void SurchargeRateChangesTheRebarOrderMassButNotTheMass()
+    {
+        var project = ProjectWithTenCubicMetres();
+        project.Members[0].RebarAdjustmentKg = 1000;
+        // The 合計 row of 鉄筋集計（径別）: its label, mass and order mass.
+        (string, string, string) Total()
+        {
+            var row = QuantityExport.Rows(ReportKind.RebarSummary, project, new QuantityCalculator(project)).Last();
+            return (row[0], row[5], row[7]);
+        }
+        Assert.Equal(("合計", "1000.0", "1040.0"), Total());
+
+        Run(new RebarSettingsDialog(project), d =>
+        {
+            var label = Find<Label>(d).First(l => l.Text == "発注の割増率:");
+            label.Parent!.Controls[label.Parent.Controls.IndexOf(label) + 1].Text = "1.1";
+        }, DialogResult.OK);
+
+        Assert.Equal(("合計", "1000.0", "1100.0"), Total());
     }
 
     [Fact]

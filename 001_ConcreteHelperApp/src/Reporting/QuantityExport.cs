@@ -154,12 +154,17 @@ public static class QuantityExport
         switch (kind)
         {
             case ReportKind.RebarSummary:
-                t = new(T("階"), T("径"), T("鋼種"), Q("本数", 0), Q("長さ(m)", 2), Q("重量(kg)", Kg), Q("継手(箇所)", 0));
+                t = new(T("階"), T("径"), T("鋼種"), Q("本数", 0), Q("長さ(m)", 2), Q("重量(kg)", Kg), Q("継手(箇所)", 0),
+                    V("発注(kg)", Kg));
                 var byFloor = RebarSummary.BySizeAndFloor(project, rebar);
                 foreach (var r in byFloor) t.Add(r.Floor, r.Size, r.Steel, r.Bars, r.LengthM, r.MassKg, r.JointPlaces);
-                foreach (var r in RebarSummary.BySize(byFloor))
-                    t.AddTotal(r.Floor, r.Size, r.Steel, r.Bars, r.LengthM, r.MassKg, r.JointPlaces);
-                return t.Build(false);
+                var bySize = RebarSummary.BySize(byFloor);
+                foreach (var r in bySize) t.AddTotal(r.Floor, r.Size, r.Steel, r.Bars, r.LengthM, r.MassKg, r.JointPlaces);
+                // 合計 is the project's rebar mass, with its order mass at the surcharge rate (発注の割増率).
+                if (bySize.Count > 0)
+                    t.AddTotal("合計", "", "", bySize.Sum(r => r.Bars), bySize.Sum(r => r.LengthM),
+                        RebarSummary.TotalMassKg(project, rebar), bySize.Sum(r => r.JointPlaces), rebar.ProjectOrderMassKg());
+                return t.Build(false, false);
             case ReportKind.RebarByPart:
                 t = new(T("階"), T("部位"), T("径"), Q("部材数", 0), Q("重量(kg)", Kg));
                 // The hand-entered adjustments come last from the summary; sorting brings each to its floor.
