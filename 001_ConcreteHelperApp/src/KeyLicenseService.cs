@@ -13,7 +13,7 @@ public sealed class KeyLicenseService : ILicenseService
     public bool CanExport => false;
 
     /// <summary>The licence state as shown to the user.</summary>
-    public static string StateName(ILicenseService license) => license.IsPurchased ? "製品版" : "試用版";
+    public static string StateName(ILicenseService license) => license.IsPurchased ? "製品版" : "体験版";
 
     /// <summary>Tries to register a key. Always refuses: the vendor's check cannot be reached.</summary>
     public bool TryActivate(string key, out string message)
@@ -21,7 +21,7 @@ public sealed class KeyLicenseService : ILicenseService
         message = key.Trim().Length == 0
             ? "ライセンスキーを入力してください。"
             : "このライセンスキーを確認できませんでした。" + Environment.NewLine
-              + "販売元の認証に接続できないため、この版では登録できません。試用版のままお使いください。";
+              + "販売元の認証に接続できないため、この版では登録できません。体験版のままお使いください。";
         return false;
     }
 }

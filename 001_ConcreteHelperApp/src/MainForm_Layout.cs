@@ -178,7 +178,7 @@ public sealed partial class MainForm
 
     private void UpdateTitle()
     {
-        var state = _license.IsPurchased ? "" : "（試用版）";
+        var state = _license.IsPurchased ? "" : "（体験版）";
         Text = $"{(_project.Dirty ? "*" : "")}{_project.DisplayName} - 建築コンクリートヘルパー{state}";
     }
 

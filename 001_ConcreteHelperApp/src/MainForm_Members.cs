@@ -221,6 +221,7 @@ public sealed partial class MainForm
     /// <summary>Edits a copy, so Cancel leaves the member as it was; wall openings follow their wall.</summary>
     private void EditMember(Member member)
     {
+        if (!CanWorkOnPage("部材の編集")) return;
         var cal = _project.TryGetCalibration(DrawingOf(member), member.PageIndex) ?? new PageCalibration();
         var copy = member.Clone();
         var (topM2, covering) = _calculator.UncoveredTopOf(member);
@@ -238,6 +239,7 @@ public sealed partial class MainForm
     {
         var doomed = _canvas.Selection.ToList();
         if (doomed.Count == 0) { SetHint("削除する部材を選んでください。"); return; }
+        if (!CanWorkOnPage("部材の削除")) return;
         var openings = _project.Members.Where(m => m.ParentMemberId is { } p && doomed.Any(d => d.Id == p) && !doomed.Contains(m)).ToList();
         var text = $"選択中の部材 {doomed.Count} 件を削除します。" +
             (openings.Count > 0 ? $"\nその壁の開口 {openings.Count} 件も一緒に削除します。" : "") + "\nよろしいですか。";

@@ -28,8 +28,8 @@ public sealed partial class MainForm
         }
         int page = _canvas.PageIndex;
         _canvas.PickPoints(2, i => i == 0
-                ? "断面プレビュー: 切断線の始点をクリックしてください (Esc で中止)"
-                : "断面プレビュー: 切断線の終点をクリックしてください (Esc で中止)",
+                ? "断面プレビュー: 切断線の始点をクリックしてください"
+                : "断面プレビュー: 切断線の終点をクリックしてください",
             points =>
             {
                 var line = new SectionLine(doc.Id, page, points[0], points[1]);

@@ -25,7 +25,7 @@ public sealed class AboutDialog : DpiAwareForm
         if (!license.IsPurchased)
             Add(new Label
             {
-                Text = "試用版では、プリンターへの印刷と書き出しができず、各 PDF の 1 ページ目だけを扱えます。",
+                Text = "体験版では、プリンターへの印刷と書き出しができず、各 PDF の 1 ページ目だけを扱えます。",
                 AutoSize = true, MaximumSize = new Size(380, 0), ForeColor = SystemColors.GrayText,
             });
         var site = new LinkLabel { Text = SiteInfo.PurchaseUrl, AutoSize = true, Margin = new Padding(3, 8, 3, 3) };
