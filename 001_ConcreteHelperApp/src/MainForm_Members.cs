@@ -119,6 +119,7 @@ public sealed partial class MainForm
     private void MoveSelected(int direction, bool toEdge)
     {
         if (_canvas.Selection.FirstOrDefault() is not { } m) { SetHint("並べ替える部材を選んでください。"); return; }
+        if (!CanWorkOnPage("部材の並べ替え")) return;
         if (toEdge ? _project.MoveMemberToEdge(m, direction) : _project.MoveMember(m, direction)) ProjectEdited();
     }
 
@@ -128,6 +129,7 @@ public sealed partial class MainForm
         if (e.Button == MouseButtons.Right)
         {
             if (_canvas.SpotAt(p) is not { } hit) return;
+            if (!CanWorkOnPage("補強筋の削除")) return;
             hit.Member.RebarSpots.Remove(hit.Spot);
             SelectSpot(null);
             ProjectEdited();
@@ -335,6 +337,7 @@ public sealed partial class MainForm
         }
         if (member is null && _canvas.MemberAt(p, m => !m.IsVoid) is { } inside) { member = inside; face = FaceFormwork.Bottom; }
         if (member is null) { SetHint("面の型枠：部材の辺（側面）か内側（下面）をクリックしてください（Esc で終了）。"); return; }
+        if (!CanWorkOnPage("面の型枠の指定")) return;
         SelectMembers([member]);
         var target = member;
         var current = member.FaceFormworkTypes.FirstOrDefault(f => f.FaceIndex == face)?.FormworkTypeId;

@@ -117,6 +117,22 @@ public class MemberTests
     }
 
     [Fact]
+    public void TrialReordersMembersOnTheFirstPageOnly()
+    {
+        using var form = new MainForm(null);
+        void Call(string name, params object[] args) => typeof(MainForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, args);
+        Call("SetProject", _project);
+        foreach (var page in new[] { 1, 0 })
+        {
+            var (a, b) = (Add("柱", ShapeKind.Rectangle, Rect(0, 0, 10, 10), 3000, page: page), Add("柱", ShapeKind.Rectangle, Rect(20, 0, 30, 10), 3000, page: page));
+            Call("GoToPage", page);
+            Call("SelectMembers", new List<Member> { a });
+            Call("MoveSelected", 1, false);
+            Assert.Equal(page == 0 ? [b, a] : new[] { a, b }, _project.Members.Where(m => m.PageIndex == page));
+        }
+    }
+
+    [Fact]
     public void CopyOntoAlignedPageMapsPointsAndKeepsOpeningLinked()
     {
         var from = Calibrated();
