@@ -294,9 +294,11 @@ public static class PolygonMath
 
                 // The miter length grows as the corner sharpens: at a 90 degree turn cos is about
                 // 0.707 and the miter is about 1.414 times the offset; once cos falls below 0.25
-                // it passes the limit of 4 and the corner is bevelled.
+                // it passes the limit of 4 and the corner is bevelled on the outer side of the
+                // turn. The inner side keeps its miter, where the two offset sides meet.
                 double miter = distance / cos;
-                if (Math.Abs(miter) > miterLimit)
+                bool outer = (dPrev.X * dNext.Y - dPrev.Y * dNext.X) * distance < 0;
+                if (outer && Math.Abs(miter) > miterLimit)
                 {
                     // Bevel: keep the segment between the two offset points at this vertex.
                     result.Add(points[i] + nPrev * distance);

@@ -101,6 +101,59 @@ public class SettingsTests
     }
 
     [Fact]
+    public void MemberDialogOkFollowsTheNameAndTheRebarFormulaAsTheyAreTyped()
+    {
+        var project = ProjectWithTenCubicMetres();
+        var member = project.Members[0];
+        var okStates = new List<bool>();
+
+        Run(new MemberDialog(member, project, new PageCalibration()), d =>
+        {
+            var ok = Find<Button>(d).First(b => b.Text == "OK");
+            TextBox Box(string label)
+            {
+                var caption = Find<Label>(d).First(l => l.Text == label);
+                var table = (TableLayoutPanel)caption.Parent!;
+                return (TextBox)table.GetControlFromPosition(1, table.GetRow(caption))!;
+            }
+            okStates.Add(ok.Enabled);
+            Box("名称:").Text = "C1";
+            okStates.Add(ok.Enabled);
+            Box("鉄筋の増減 (kg):").Text = "1+";
+            okStates.Add(ok.Enabled);
+            Box("鉄筋の増減 (kg):").Text = "1+2";
+            okStates.Add(ok.Enabled);
+        }, DialogResult.OK);
+
+        // No name, then a name, then a broken formula, then the formula mended.
+        Assert.Equal(new[] { false, true, false, true }, okStates);
+        Assert.Equal(("C1", 3.0), (member.Name, member.RebarAdjustmentKg));
+    }
+
+    [Fact]
+    public void FormworkAdjustmentOnAFloorDeletedInTheFloorDialogStaysInTheFormworkTotal()
+    {
+        var project = ProjectWithTenCubicMetres();
+        var floor = project.OrderedFloors.Last();
+        project.FormworkAdjustments.Add(new FormworkAdjustment
+        {
+            Name = "増し", AreaM2 = 10, FormworkTypeId = project.OrderedFormworkTypes.First().Id, FloorId = floor.Id,
+        });
+        double Total() => QuantitySummary.Total(QuantitySummary.ByFormworkType(project, new QuantityCalculator(project))).TotalM2;
+        Assert.Equal(10, Total(), 6);
+
+        Run(new FloorListDialog(project), d =>
+        {
+            var grid = Find<DataGridView>(d).First();
+            grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells[0];
+            Click(d, "削除(&D)");
+        }, DialogResult.OK);
+
+        Assert.Null(project.FindFloor(floor.Id));
+        Assert.Equal(10, Total(), 6);
+    }
+
+    [Fact]
     public void SurchargeRateChangesTheRebarOrderMassButNotTheMass()
     {
         var project = ProjectWithTenCubicMetres();

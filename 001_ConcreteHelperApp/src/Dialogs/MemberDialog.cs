@@ -120,8 +120,8 @@ public sealed partial class MemberDialog : DpiAwareForm
         AcceptButton = _ok;
         CancelButton = cancel;
 
-        foreach (var t in new[] { _width, _area, _level, _height, _count, _offset, _openingWidth,
-                                  _adjust, _volumeAdjust })
+        foreach (var t in new[] { _name, _width, _area, _level, _height, _count, _offset, _openingWidth,
+                                  _adjust, _volumeAdjust, _rebarAdjust })
             t.TextChanged += (_, _) => UpdateResult();
         _kind.SelectedIndexChanged += (_, _) =>
         {

@@ -83,6 +83,7 @@ public sealed class Member
     /// </summary>
     public string? ExclusionReason => Shape == ShapeKind.DirectArea ? "直接入力"
         : Count > 1 ? "本数 2 以上"
+        : Count < 1 ? "本数 0 以下"
         : !Deduct ? "控除しない"
         : null;
 

@@ -163,10 +163,10 @@ public static class QuantitySummary
                     manualSum += myShare.ManualM2;
                     adjustSum += myShare.AdjustmentM2;
                 }
-                // For the no-floor bucket, only adjustments whose floor id is literally empty
-                // match; one pointing at a deleted floor matches neither bucket.
+                // The no-floor bucket takes adjustments whose floor cannot be found, as it does
+                // members, so one pointing at a deleted floor still reaches the totals.
                 adjustSum += project.CountedAdjustments
-                    .Where(a => project.TypeOfAdjustment(a) == type && MatchesFloor(a, floor.Id))
+                    .Where(a => project.TypeOfAdjustment(a) == type && MatchesFloor(project, a, floor.Id))
                     .Sum(a => a.AreaM2);
                 var total = sideSum + bottomSum + manualSum + adjustSum;
                 // Also drops a row whose adjustments exactly cancel its member areas.
@@ -179,9 +179,9 @@ public static class QuantitySummary
         return rows;
     }
 
-    private static bool MatchesFloor(FormworkAdjustment adjustment, Guid floorId)
+    private static bool MatchesFloor(ConcreteProject project, FormworkAdjustment adjustment, Guid floorId)
         => floorId == Guid.Empty
-            ? adjustment.FloorId == Guid.Empty
+            ? project.FindFloor(adjustment.FloorId) is null
             : adjustment.FloorId == floorId;
 
     /// <summary>
