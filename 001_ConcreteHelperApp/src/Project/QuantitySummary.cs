@@ -145,9 +145,7 @@ public static class QuantitySummary
             foreach (var floor in floors)
             {
                 var members = project.ConcreteMembers
-                    .Where(m => floor.Id == Guid.Empty
-                        ? project.FindFloor(m.FloorId) is null
-                        : m.FloorId == floor.Id)
+                    .Where(m => MatchesFloor(project, m.FloorId, floor.Id))
                     .ToList();
                 double sideSum = 0, bottomSum = 0, manualSum = 0, adjustSum = 0;
                 int count = 0;
@@ -166,7 +164,7 @@ public static class QuantitySummary
                 // The no-floor bucket takes adjustments whose floor cannot be found, as it does
                 // members, so one pointing at a deleted floor still reaches the totals.
                 adjustSum += project.CountedAdjustments
-                    .Where(a => project.TypeOfAdjustment(a) == type && MatchesFloor(project, a, floor.Id))
+                    .Where(a => project.TypeOfAdjustment(a) == type && MatchesFloor(project, a.FloorId, floor.Id))
                     .Sum(a => a.AreaM2);
                 var total = sideSum + bottomSum + manualSum + adjustSum;
                 // Also drops a row whose adjustments exactly cancel its member areas.
@@ -179,10 +177,10 @@ public static class QuantitySummary
         return rows;
     }
 
-    private static bool MatchesFloor(ConcreteProject project, FormworkAdjustment adjustment, Guid floorId)
+    private static bool MatchesFloor(ConcreteProject project, Guid itemFloorId, Guid floorId)
         => floorId == Guid.Empty
-            ? project.FindFloor(adjustment.FloorId) is null
-            : adjustment.FloorId == floorId;
+            ? project.FindFloor(itemFloorId) is null
+            : itemFloorId == floorId;
 
     /// <summary>
     /// The multiplier shown is the area-weighted mean, i.e. the adjusted area divided by the total
