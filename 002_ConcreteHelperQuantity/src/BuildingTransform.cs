@@ -68,22 +68,19 @@ public readonly struct BuildingTransform
     {
         // Page mm and building coordinates both have Y up, so no flip is needed: a flip would
         // mirror the plan about the anchor line.
-        var src = pageA;
-        var dst = pageB;
-
-        var srcVec = dst - src;
-        var dstVec = buildingB - buildingA;
+        var pageVec = pageB - pageA;
+        var buildingVec = buildingB - buildingA;
         const double Eps = 1e-6;
         // Anchors closer than Eps (in input units) give no direction, so the angle would be
         // undefined.
-        if (srcVec.Length < Eps || dstVec.Length < Eps) return null;
+        if (pageVec.Length < Eps || buildingVec.Length < Eps) return null;
 
         // This angle is not normalized and may fall outside (-π, π]. Cos and sin do not depend on
         // that. Example: page vector (1, 0) and building vector (0, 1) give π/2.
-        var angle = Math.Atan2(dstVec.Y, dstVec.X) - Math.Atan2(srcVec.Y, srcVec.X);
+        var angle = Math.Atan2(buildingVec.Y, buildingVec.X) - Math.Atan2(pageVec.Y, pageVec.X);
         // The transform rotates about page A and moves it onto building A. No scale is fitted, so
         // B lands on building B only when both anchor distances are equal.
-        return new BuildingTransform(angle, src, buildingA);
+        return new BuildingTransform(angle, pageA, buildingA);
     }
 
     /// <summary>図面上の点（PDF mm、Y 上向き）を伝票座標に変換する</summary>
@@ -104,8 +101,8 @@ public readonly struct BuildingTransform
         var dx = building.X - _dstX;
         var dy = building.Y - _dstY;
         // The inverse rotation uses the transposed matrix.
-        var imgX = _cos * dx + _sin * dy + _srcX;
-        var imgY = -_sin * dx + _cos * dy + _srcY;
-        return new Pt(imgX, imgY);
+        return new Pt(
+            _cos * dx + _sin * dy + _srcX,
+            -_sin * dx + _cos * dy + _srcY);
     }
 }

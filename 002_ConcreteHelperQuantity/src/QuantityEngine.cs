@@ -138,7 +138,7 @@ public static class QuantityEngine
         var solid = new Paths64();
         var solidBounds = default(Bounds);
         var haveSolid = false;
-        var members2 = new List<(Guid Id, Paths64 Net, Bounds Bounds)>();
+        var earlier = new List<(Guid Id, Paths64 Paths, Bounds Bounds)>();
         var slice = new List<SliceMember>();
         foreach (var member in activeMembers)
         {
@@ -174,7 +174,7 @@ public static class QuantityEngine
                 if (IsSignificant(intersected, options.ToleranceMm))
                 {
                     Attribute(member.Prism.Id, intersected,
-                        members2.Where(p => p.Bounds.Intersects(member.Bounds)).Select(p => (p.Id, p.Net)),
+                        earlier.Where(p => p.Bounds.Intersects(member.Bounds)).Select(p => (p.Id, p.Paths)),
                         thickness, overlaps);
                     net = Clipper.Difference(paths, solid, FillRule.NonZero);
                 }
@@ -190,7 +190,7 @@ public static class QuantityEngine
             solid = Clipper.Union(grown, FillRule.NonZero);
             solidBounds = haveSolid ? solidBounds.Union(member.Bounds) : member.Bounds;
             haveSolid = true;
-            members2.Add((member.Prism.Id, paths, member.Bounds));
+            earlier.Add((member.Prism.Id, paths, member.Bounds));
         }
         return new Slab(solid, slice);
     }

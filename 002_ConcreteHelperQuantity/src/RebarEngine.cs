@@ -178,7 +178,7 @@ public static class RebarEngine
             case RebarRole.Vertical:
             {
                 // 縦筋は階ごとに 1 か所の継手。
-                double joints = noJoint ? 0 : 1;
+                double joints = noJoint ? 0 : RebarJoints.WallVerticalPerFloor;
                 var length = new Length().Add("階高", shape.HeightMm).Lap(rules, joints, d);
                 (double count, string note) = Spacing(lengthMm: shape.LengthMm, pitchMm: line.PitchMm,
                     layers: line.Layers, alongName: "壁の長さ");
@@ -256,7 +256,7 @@ public static class RebarEngine
         if (line.PitchMm <= 0) return null;
         // 鉄筋の長さ ＝ 方向ごとのスパン。本数は直交方向の寸法を間隔で割って切り上げ ＋1。
         // 基礎スラブは壁式構造でなければ梁と同じ継手の段を使う。
-        (double span, double across, string span1, string across1) = line.Role switch
+        (double span, double across, string spanName, string acrossName) = line.Role switch
         {
             RebarRole.ShortSpan => (shape.ShortSpanMm, shape.LongSpanMm, "短辺", "長辺"),
             RebarRole.LongSpan => (shape.LongSpanMm, shape.ShortSpanMm, "長辺", "短辺"),
@@ -271,12 +271,12 @@ public static class RebarEngine
             ? RebarJoints.BeamSteps : RebarJoints.SlabSteps;
         double joints = noJoint ? 0 : RebarJoints.ByLength(span / 1000.0, steps);
         var length = new Length()
-            .Add(span1, span)
+            .Add(spanName, span)
             .Add("定着 " + Factor(rules.AnchorFactor) + "d×2", 2 * rules.AnchorFactor * d)
             .Add("フック " + Factor(rules.HookFactor) + "d×2", line.Hook ? 2 * rules.HookFactor * d : 0)
             .Lap(rules, joints, d);
         (double count, string note) = Spacing(lengthMm: across, pitchMm: line.PitchMm,
-            layers: line.Layers, alongName: across1);
+            layers: line.Layers, alongName: acrossName);
         return Make(line: line, size: size, bars: count, length: length, joints: joints, countNote: note);
     }
 
@@ -327,10 +327,10 @@ public static class RebarEngine
 
             // A row marked for the whole span is always a through bar, independent of any end or
             // center row.
-            if (all is not null && RebarSizes.Find(all.Size) is { } a)
+            if (all is not null && RebarSizes.Find(all.Size) is { } allSize)
             {
                 int count = all.Count * Math.Max(1, all.Layers);
-                bars.Add(Through(all, a, count, $"配筋の指定 {count} 本（通し）"));
+                bars.Add(Through(all, allSize, count, $"配筋の指定 {count} 本（通し）"));
             }
 
             if (end is not null || center is not null)
@@ -338,7 +338,7 @@ public static class RebarEngine
                 bool sameSize = end is not null && center is not null
                                 && string.Equals(end.Size, center.Size, StringComparison.OrdinalIgnoreCase);
                 // 中央部から通しに延びる本数
-                if (center is not null && RebarSizes.Find(center.Size) is { } c)
+                if (center is not null && RebarSizes.Find(center.Size) is { } centerSize)
                 {
                     // With the same size, the smaller of end and center counts runs through the
                     // span. For example, end 4 and center 2 gives 2 through bars. With different
@@ -346,12 +346,12 @@ public static class RebarEngine
                     int through = sameSize ? Math.Min(end!.Count, center.Count) : center.Count;
                     if (through > 0)
                     {
-                        bars.Add(Through(center, c, through * Math.Max(1, center.Layers),
+                        bars.Add(Through(center, centerSize, through * Math.Max(1, center.Layers),
                             sameSize ? $"端部 {end!.Count} 本と中央 {center.Count} 本の少ないほう ＝ {through} 本（通し）"
                                      : $"中央の本数 {through} 本（通し）"));
                     }
                 }
-                if (end is not null && RebarSizes.Find(end.Size) is { } e)
+                if (end is not null && RebarSizes.Find(end.Size) is { } endSize)
                 {
                     // The end bars beyond the center count become cut bars, doubled for both ends.
                     // For example, end 4 minus center 2 gives 2, and 2 × 2 ends gives 4 bars. With
@@ -359,7 +359,7 @@ public static class RebarEngine
                     int cut = sameSize ? Math.Max(0, end.Count - center!.Count) : end.Count;
                     if (cut > 0)
                     {
-                        bars.Add(Cut(end, e, cut * Math.Max(1, end.Layers) * 2,
+                        bars.Add(Cut(end, endSize, cut * Math.Max(1, end.Layers) * 2,
                             sameSize ? $"端部 {end.Count} 本 − 中央 {center!.Count} 本 ＝ {cut} 本 ×両端 ＝ {cut * 2} 本"
                                      : $"端部の本数 {cut} 本 ×両端 ＝ {cut * 2} 本"));
                     }
@@ -432,9 +432,9 @@ public static class RebarEngine
         // Bars sit at both edges, hence the +1. For example, 3000 ÷ 200 gives 15, plus 1 gives 16
         // per layer.
         double per = Math.Ceiling(lengthMm / pitchMm) + 1.0; // 切り上げ ＋1
-        int li = Math.Max(1, layers);
+        int layerCount = Math.Max(1, layers);
         string note = $"{alongName} {M(lengthMm)}m ÷ {M(pitchMm)}m 切上 ＋1 ＝ {per:0.#} 本";
-        return (per * li, li > 1 ? $"{note} ×{li} 列 ＝ {(per * li):0.#} 本" : note);
+        return (per * layerCount, layerCount > 1 ? $"{note} ×{layerCount} 列 ＝ {(per * layerCount):0.#} 本" : note);
     }
 
     /// <summary>
@@ -534,7 +534,7 @@ public static class RebarEngine
             bars.Add(Make(role: RebarRole.WallEndHorizontal, face: RebarFace.None, zone: RebarZone.All,
                 size: size, bars: barCount,
                 length: new Length().Add("壁の長さ", shape.LengthMm)
-                    .Add("定着 " + Factor(rules.AnchorFactor) + "d×2", 2d * rules.AnchorFactor * d),
+                    .Add("定着 " + Factor(rules.AnchorFactor) + "d×2", 2 * rules.AnchorFactor * d),
                 joints: 0, countNote: $"端部 {counts.HorizontalEnds} か所 ×{extra.EndHorizontalBars} 本 ＝ {barCount} 本"));
         }
 

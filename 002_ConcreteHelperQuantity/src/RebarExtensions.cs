@@ -4,8 +4,8 @@ public readonly record struct RebarRules(
     double LapFactor = 40,
     double AnchorFactor = 35,
     double HookFactor = 6,
-    double GeneralSmallPitchM = 6,
-    double GeneralLargePitchM = 7,
+    double GeneralSmallPitchM = RebarJoints.GeneralSmallPitchM,
+    double GeneralLargePitchM = RebarJoints.GeneralLargePitchM,
     double WeldFromDMm = 0,
     double ShearEndZoneFactor = 1.5,
     bool WallStructure = false,
@@ -13,7 +13,7 @@ public readonly record struct RebarRules(
     /// <summary>
     /// Bars up to 13 mm diameter take the small stock length, anything larger the large one.
     /// </summary>
-    public double GeneralPitchM(string size) => RebarSizes.DMm(size) <= 13 ? GeneralSmallPitchM : GeneralLargePitchM;
+    public double GeneralPitchM(string size) => RebarSizes.DMm(size) <= RebarJoints.GeneralSmallDMm ? GeneralSmallPitchM : GeneralLargePitchM;
 
     /// <summary>
     /// Welding is off while WeldFromDMm is zero or negative; otherwise a size counts as welded from

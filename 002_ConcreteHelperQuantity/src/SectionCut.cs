@@ -38,8 +38,8 @@ public static class SectionCut
             open = null;
             // Fractions are converted back to millimetres from the start point, e.g. 0.25 to 0.75
             // on a 4000 mm line gives 1000 to 3000.
-            double f1 = a * length, f2 = b * length;
-            if (f2 - f1 >= MinLengthMm) result.Add(new CutInterval(f1, f2));
+            double fromMm = a * length, toMm = b * length;
+            if (toMm - fromMm >= MinLengthMm) result.Add(new CutInterval(fromMm, toMm));
         }
 
         if (length <= 1e-9) return result;
@@ -68,7 +68,6 @@ public static class SectionCut
         }
         cuts.Sort();
 
-        open = null;
         // Each span between adjacent cut points is tested at its midpoint; consecutive inside
         // spans merge into one open interval until an outside span closes it.
         for (int k = 0; k + 1 < cuts.Count; k++)
