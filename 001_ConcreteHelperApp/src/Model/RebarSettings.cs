@@ -13,8 +13,8 @@ public sealed class RebarSettings
     public double AnchorFactor { get; set; } = 35;
     public double HookFactor { get; set; } = 6;
     /// <summary>横筋の継手の間隔（m）。D13 以下 / それより太い径。</summary>
-    public double GeneralSmallPitchM { get; set; } = 6;
-    public double GeneralLargePitchM { get; set; } = 7;
+    public double GeneralSmallPitchM { get; set; } = RebarJoints.GeneralSmallPitchM;
+    public double GeneralLargePitchM { get; set; } = RebarJoints.GeneralLargePitchM;
     /// <summary>この径（mm）以上は圧接。0 は圧接なし。</summary>
     public double WeldFromDMm { get; set; }
     public double ShearEndZoneFactor { get; set; } = 1.5;

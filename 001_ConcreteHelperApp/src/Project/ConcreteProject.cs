@@ -57,10 +57,10 @@ public sealed class ConcreteProject
         // Every default kind starts with the first formwork type as its default. The constructor
         // relies on FormworkType.Defaults, Grades and RebarSteels each returning at least one
         // entry.
-        var deck = this.FormworkTypes[0];
+        var firstType = this.FormworkTypes[0];
         foreach (var kind in this.Kinds)
         {
-            kind.DefaultFormworkTypeId = deck.Id;
+            kind.DefaultFormworkTypeId = firstType.Id;
         }
 
         this.DefaultGradeId = this.Grades[0].Id;
@@ -177,9 +177,9 @@ public sealed class ConcreteProject
         // Lookup order: the member's own formwork type, then its kind's default type, then the
         // type with the lowest Order.
         if (this.FindKind(member.KindId) is { } kind
-            && this.FormworkTypes.FirstOrDefault(t => t.Id == kind.DefaultFormworkTypeId) is { } k)
+            && this.FormworkTypes.FirstOrDefault(t => t.Id == kind.DefaultFormworkTypeId) is { } kindType)
         {
-            return k;
+            return kindType;
         }
 
         return this.OrderedFormworkTypes.FirstOrDefault()!;

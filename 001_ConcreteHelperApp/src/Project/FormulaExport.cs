@@ -5,7 +5,7 @@ using ConcreteHelper.App.Model;
 using ConcreteHelper.App.Pdf;
 using ConcreteHelper.Quantity;
 
-/// <summary>1.0.4 式表示。数量集計と同じ部材数量から 1 本の式を組み立てる。</summary>
+/// <summary>式表示。数量集計と同じ部材数量から 1 本の式を組み立てる。</summary>
 public static class FormulaExport
 {
     /// <summary>これより小さい値は 0 とみなす。</summary>
@@ -38,14 +38,14 @@ public static class FormulaExport
         bool deducted = Math.Abs(m.DeductedM3) >= Epsilon;
         bool adjusted = Math.Abs(m.AdjustmentM3) >= Epsilon;
         bool furred = Math.Abs(m.FurringM3) >= Epsilon;
-        if (Math.Abs(gross.Meters) < Epsilon && !deducted && !adjusted && !furred)
+        if (Math.Abs(gross.VolumeM3) < Epsilon && !deducted && !adjusted && !furred)
             return [];
 
         // The gross term is labelled "総体積" only when a deduction follows, so the label reads as a
         // total before subtraction.
         var parts = new List<Part>
         {
-            new(gross.Meters, gross.Expression, deducted ? "総体積" : "体積"),
+            new(gross.VolumeM3, gross.Expression, deducted ? "総体積" : "体積"),
         };
         if (deducted)
             parts.Add(new Part(-m.DeductedM3, null, "控除"));
@@ -190,7 +190,7 @@ public static class FormulaExport
             EstimateFormula.Comment(heading),
         };
         output.AddRange(lines);
-        output.Add(EstimateFormula.Comment("合計 " + EstimateFormula.Number(total, 3) + " " + Unit(target)));
+        output.Add(EstimateFormula.Comment("合計 " + EstimateFormula.Number(total) + " " + Unit(target)));
         return EstimateFormula.Join(output);
     }
 
@@ -302,7 +302,7 @@ public static class FormulaExport
     }
 
     /// <summary>控除・増減・ふかしを引く前の体積の式。</summary>
-    private static (double Meters, string Expression)? GrossVolume(Member member, ConcreteProject project)
+    private static (double VolumeM3, string Expression)? GrossVolume(Member member, ConcreteProject project)
     {
         var document = project.Drawings.FirstOrDefault(d => d.Id == member.DrawingId);
         PageCalibration? calibration = document is null
@@ -310,7 +310,7 @@ public static class FormulaExport
             : project.TryGetCalibration(document, member.PageIndex);
 
         static double R(double meters) => EstimateFormula.Rounded(meters);
-        static string N(double meters) => EstimateFormula.Number(meters, 3);
+        static string N(double meters) => EstimateFormula.Number(meters);
 
         // A zero or negative height gives no gross volume. ConcreteParts then returns no parts, so
         // the member is left out entirely, even if it has deductions or adjustments.
@@ -357,9 +357,9 @@ public static class FormulaExport
                 if (radius is > 0 and var radiusValue)
                 {
                     double meters = radiusValue / 1000.0;
-                    // Pi is written as a fixed literal here and as "pi" in the text, so this value
-                    // agrees with evaluating the expression only as far as that literal agrees.
-                    double value = 3.141593 * R(meters) * R(meters) * R(height) * countFactor;
+                    // Pi is EstimateFormula.Pi here and "pi" in the text, so this value agrees with
+                    // evaluating the expression only as far as that constant agrees.
+                    double value = EstimateFormula.Pi * R(meters) * R(meters) * R(height) * countFactor;
                     return (value, $"pi*{N(meters)}^2*{N(height)}{countSuffix}");
                 }
                 break;

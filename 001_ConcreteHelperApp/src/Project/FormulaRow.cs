@@ -1,6 +1,6 @@
 namespace ConcreteHelper.App.Project;
 
-/// <summary>1.0.4 式表示の表 1 行。式を 1 本添える。</summary>
+/// <summary>式表示の表 1 行。式を 1 本添える。</summary>
 /// <param name="Floor">階。小計行・合計行では対象名。</param>
 /// <param name="Kind">部位。</param>
 /// <param name="Name">名称。増減行は工種名が入る。</param>

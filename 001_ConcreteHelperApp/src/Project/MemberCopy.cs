@@ -5,7 +5,7 @@ using ConcreteHelper.Quantity;
 
 namespace ConcreteHelper.App.Project;
 
-/// <summary>Rules for duplicating members onto another page/floor (domain.md).</summary>
+/// <summary>Rules for duplicating members onto another page/floor.</summary>
 public static class MemberCopy
 {
     /// <summary>Same calibration → copy in place; both calibrated → align by the

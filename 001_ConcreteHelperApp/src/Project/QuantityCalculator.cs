@@ -106,14 +106,14 @@ public sealed class QuantityCalculator
             }
             else
             {
-                var type = _project.FindKind(m.KindId);
+                var kind = _project.FindKind(m.KindId);
                 concretePrisms.Add(new MemberPrism
                 {
                     Id = m.Id,
                     Outline = outline,
                     BottomMm = bottom,
                     TopMm = top,
-                    Priority = type?.Priority ?? int.MaxValue,
+                    Priority = kind?.Priority ?? int.MaxValue,
                     Order = m.Order,
                     Deduct = m.ParticipatesInDeduction,
                     CountFormwork = CountsFormwork(m),
@@ -276,20 +276,20 @@ public sealed class QuantityCalculator
         }
 
         var outline = OutlineInSpace(member);
-        var byEdge = member.Shape == ShapeKind.Circle;
+        var isCircle = member.Shape == ShapeKind.Circle;
 
         var sides = new List<FormworkFace>(faces.Sides.Count);
         foreach (var side in faces.Sides)
         {
             // A circle's sides all share face index 0. Other shapes find the edge under each
             // side's midpoint, e.g. a side from (0,0) to (1000,0) is matched at (500,0).
-            var index = byEdge ? 0 : FaceIndexOf(outline, new Point((side.A.X + side.B.X) / 2, (side.A.Y + side.B.Y) / 2));
+            var index = isCircle ? 0 : FaceIndexOf(outline, new Point((side.A.X + side.B.X) / 2, (side.A.Y + side.B.Y) / 2));
             sides.Add(new FormworkFace(side, index, TypeOfFace(member, index)));
         }
 
         // The bottom area is the engine's net bottom for this member, or 0 when the engine has
         // none.
-        return new MemberFaces(sides, TypeOfFace(member, -1), FormworkAreaOf(member).BottomM2, faces.Bottoms);
+        return new MemberFaces(sides, TypeOfFace(member, FaceFormwork.Bottom), FormworkAreaOf(member).BottomM2, faces.Bottoms);
     }
 
     /// <summary>The form-work type of a face: its own assignment, else the member's.</summary>
@@ -560,8 +560,8 @@ public sealed class QuantityCalculator
             return (0, Array.Empty<Member>());
         }
 
-        var outlineOfMine = ToSpace(MemberGeometry.OutlineMm(member, cal), cal.Transform);
-        return (QuantityEngine.UncoveredAreaM2(outlineOfMine, polys), covering);
+        var ownOutline = ToSpace(MemberGeometry.OutlineMm(member, cal), cal.Transform);
+        return (QuantityEngine.UncoveredAreaM2(ownOutline, polys), covering);
     }
 
     /// <summary>the project's total net concrete volume.</summary>

@@ -5,7 +5,7 @@ using ConcreteHelper.App.Model;
 
 namespace ConcreteHelper.App.Project;
 
-/// <summary>階ごとの部材数量集計表（設計仕様書 第6章 部材数量集計のイメージ）。</summary>
+/// <summary>階ごとの部材数量集計表。</summary>
 public static class QuantitySummary
 {
     public static List<SummaryRow> ByFloorAndKind(ConcreteProject project, QuantityCalculator calculator)
@@ -88,7 +88,7 @@ public static class QuantitySummary
         rows.Sum(r => r.SideM2), rows.Sum(r => r.BottomM2),
         rows.Sum(r => r.ManualM2), rows.Sum(r => r.AdjustmentM2));
 
-    /// <summary>表3 コンクリート数量（設計仕様書 第6章）。</summary>
+    /// <summary>コンクリート数量。</summary>
     public static List<GradeRow> ByGrade(ConcreteProject project, QuantityCalculator calculator)
     {
         var rows = new List<GradeRow>();
@@ -131,7 +131,7 @@ public static class QuantitySummary
         rows.Sum(r => r.AdjustmentM3), 0, rows.Sum(r => r.OrderM3),
         0, rows.Sum(r => r.AmountYen));
 
-    /// <summary>表4 型枠数量（設計仕様書 第6章）。種類×階でまとめ、割合は面積加重平均とする。</summary>
+    /// <summary>型枠数量。種類×階でまとめ、割合は面積加重平均とする。</summary>
     public static List<FormworkRow> ByFormworkType(ConcreteProject project, QuantityCalculator calculator)
     {
         var rows = new List<FormworkRow>();
@@ -195,7 +195,7 @@ public static class QuantitySummary
             total == 0 ? 1 : weighted / total, 0, rows.Sum(r => r.AmountYen));
     }
 
-    /// <summary>表5 打設区画集計（設計仕様書 第6章）。部材を区画×日付×グレードでまとめる。</summary>
+    /// <summary>打設区画集計。部材を区画×日付×グレードでまとめる。</summary>
     public static List<PourRow> ByPourZone(ConcreteProject project, QuantityCalculator calculator)
     {
         var rows = new List<PourRow>();

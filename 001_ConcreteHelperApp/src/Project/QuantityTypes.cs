@@ -3,7 +3,7 @@ using ConcreteHelper.Quantity;
 
 namespace ConcreteHelper.App.Project;
 
-/// <summary>A member's concrete volumes (domain.md).
+/// <summary>A member's concrete volumes.
 /// Total = Net + Furring + Adjustment; Gross − Deducted = Net.</summary>
 public readonly record struct MemberQuantity(
     double GrossM3,
@@ -18,7 +18,7 @@ public readonly record struct MemberQuantity(
     public double TotalM3 => NetM3 + FurringM3 + AdjustmentM3;
 }
 
-/// <summary>A member's auto formwork area (domain.md §幫模): side and bottom areas,
+/// <summary>A member's auto formwork area: side and bottom areas,
 /// manual top-ups and adjustment, plus whether the automatic calculation applies.</summary>
 public readonly record struct MemberFormwork(
     double SideM2,
@@ -41,7 +41,7 @@ public readonly record struct MemberFormwork(
 /// (from the auto-formwork model), and the resolved formwork type.</summary>
 public sealed record FormworkFace(Segment Segment, int FaceIndex, FormworkType? Type)
 {
-    /// <summary>Uncounted by type (根基/底模/柱梯間) or deleted-but-referenced: traced,
+    /// <summary>Uncounted by type (型枠不要) or deleted-but-referenced: traced,
     /// excluded from automatic + receipt.</summary>
     public bool Counted => Type?.Counted ?? true;
     /// <summary>
@@ -52,8 +52,8 @@ public sealed record FormworkFace(Segment Segment, int FaceIndex, FormworkType? 
 }
 
 /// <summary>A member's resolved faces: outer sides clipped by the auto-formwork
-/// ignore shape, with their types, plus an explicit bottom type (domain.md §幫模).
-/// Null bottom type = 跟隨 (AutoFormwork's default bottom type resolves it).</summary>
+/// ignore shape, with their types, plus an explicit bottom type.
+/// A null bottom type follows the default.</summary>
 public sealed record MemberFaces(
     IReadOnlyList<FormworkFace> Sides,
     FormworkType? BottomType,

@@ -379,7 +379,7 @@ public sealed class RebarCalculator
                 0, 0, cover, member.Count, isLowestFloor,
                 DeductibleOpeningsOf(member)),
             RebarPart.Beam => new RebarShape(part, member.WidthMm, member.HeightMm, 0,
-                ClearSpanMm(member, cal).MainMm, 0, 0, cover, member.Count, isLowestFloor, null),
+                ClearSpanMm(member, cal).SpanMm, 0, 0, cover, member.Count, isLowestFloor, null),
             _ => new RebarShape(part, 0, 0, member.HeightMm, 0, shortSide, longSide,
                 cover, member.Count, isLowestFloor, DeductibleOpeningsOf(member)),
         };
@@ -395,15 +395,15 @@ public sealed class RebarCalculator
     /// 梁の正味の内法。支点となる柱の辺まで取る。
     /// 柱の幅は、梁の線の向きに沿って測る。
     /// </summary>
-    public (double MainMm, bool Resolved) ClearSpanMm(Member member)
+    public (double SpanMm, bool Resolved) ClearSpanMm(Member member)
         => ClearSpanMm(member, CalibrationOf(member));
 
-    private (double MainMm, bool Resolved) ClearSpanMm(Member member, PageCalibration? cal)
+    private (double SpanMm, bool Resolved) ClearSpanMm(Member member, PageCalibration? cal)
     {
         List<Pt> mm = ToMm(member.Points, cal);
         if (mm.Count < 2) return (0, false);
 
-        double center = PolygonMath.PolylineLength(mm);
+        double span = PolygonMath.PolylineLength(mm);
         bool resolved = true;
         (Pt End, Pt Inner)[] ends = [(mm[0], mm[1]), (mm[^1], mm[^2])];
         foreach (var (end, inner) in ends)
@@ -416,11 +416,11 @@ public sealed class RebarCalculator
             // Only half the column's extent along the beam is taken off, because the beam line
             // runs to a point inside the column. For example, a 6000 mm centreline between two 600
             // mm columns gives 6000 - 300 - 300 = 5400 mm.
-            center -= ExtentAlong(support, cal, dir) / 2;
+            span -= ExtentAlong(support, cal, dir) / 2;
         }
         // The result is clamped at zero because columns wider than the drawn line would otherwise
         // give a negative span.
-        return (Math.Max(0, center), resolved);
+        return (Math.Max(0, span), resolved);
     }
 
     /// <summary>その線の一端に取り付いている、他の柱（支点）。</summary>

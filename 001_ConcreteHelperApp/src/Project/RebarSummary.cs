@@ -143,18 +143,17 @@ public static class RebarSummary
             .OrderBy(x => FloorOrder(project, x.Member)).ThenBy(x => KindOrder(project, x.Member)).ThenBy(x => x.Member.Order))
         {
             var member = item.Member;
-            var bars = item.Bars;
 
             // 柱で内法が取れない時は、その旨を備考に出す
             var clearSpanNote = rebar.PartOf(member) == RebarPart.Column && !rebar.ClearSpanMm(member).Resolved
                 ? "内法が取れないので芯々で計算" : "";
 
-            foreach (var bar in bars)
+            foreach (var bar in item.Bars)
             {
                 rows.Add(new RebarMemberRow(FloorName(project, member), KindName(project, member), member.Name,
                     project.RebarOf(member)?.Name ?? "",
                     Detail(bar),
-                    bar.Size, bar.Bars, bar.LengthM, EstimateFormula.Number(bar.Bars, 1) + "*" + EstimateFormula.Number(bar.LengthM, 3),
+                    bar.Size, bar.Bars, bar.LengthM, EstimateFormula.Number(bar.Bars, 1) + "*" + EstimateFormula.Number(bar.LengthM),
                     bar.MassKg,
                     clearSpanNote));
             }

@@ -80,18 +80,17 @@ public static class SectionBuilder
         }
         var pointA = ToSpace(new Pt(a.Value.X, a.Value.Y), calibration.Transform);
         var pointB = ToSpace(new Pt(b.Value.X, b.Value.Y), calibration.Transform);
-        // This width is the section length in mm, measured after the building transform is
-        // applied.
-        double widthMm = (pointB - pointA).Length;
+        // The section length in mm, measured after the building transform is applied.
+        double lengthMm = (pointB - pointA).Length;
         // Two points less than 1 mm apart give no usable direction for the cut, so null is
         // returned.
-        if (widthMm < 1)
+        if (lengthMm < 1)
         {
             return null;
         }
 
         var space = project.SpaceOf(doc, page);
-        var collected = new List<(SectionBox box, int kindOrder, int memberOrder)>();
+        var collected = new List<(SectionBox box, int kindPriority, int memberOrder)>();
 
         foreach (var member in project.Members)
         {
@@ -146,7 +145,7 @@ public static class SectionBuilder
         // project sort as int.MaxValue, so they are drawn first.
         var boxes = collected
             .OrderBy(b => b.box.IsVoid)               // 開口は最後に（壁の上に重ねる）
-            .ThenByDescending(b => b.kindOrder)       // 優先度の低いものを先に描く
+            .ThenByDescending(b => b.kindPriority)       // 優先度の低いものを先に描く
             .ThenByDescending(b => b.memberOrder)
             .Select(b => b.box)
             .ToList();
@@ -160,6 +159,6 @@ public static class SectionBuilder
         }
 
         return new SectionModel(
-            $"{doc.DisplayName}　p.{page + 1}", widthMm, project.GlLevelMm, boxes, levels);
+            $"{doc.DisplayName}　p.{page + 1}", lengthMm, project.GlLevelMm, boxes, levels);
     }
 }
