@@ -165,7 +165,6 @@ public sealed class ListGrid<T> : UserControl where T : class
         return true;
     }
 
-    /// <summary>Verify が通ったあとで呼ぶ。欄の値を項目へ書き、行の順に返す。</summary>
     /// <summary>Writes the rows into their items and puts them in target in the grid's order, numbered by order.</summary>
     public void ApplyTo(List<T> target, Action<T, int>? order)
     {

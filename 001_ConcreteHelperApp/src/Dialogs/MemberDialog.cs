@@ -347,8 +347,8 @@ public sealed partial class MemberDialog : DpiAwareForm
         if (_grade.SelectedIndex < 0) _grade.SelectedIndex = 0;     // 「既定に従う」
         _formworkType.SelectedItem = _project.FormworkTypes.FirstOrDefault(t => t.Id == member.FormworkTypeId);
         if (_formworkType.SelectedIndex < 0) _formworkType.SelectedIndex = 0;
-        // 下面だけの記録（FaceIndex=-1）があれば、その種別を下面欄に見せる。
-        var bottom = member.FaceFormworkTypes.FirstOrDefault(f => f.FaceIndex == -1);
+        // 下面だけの記録（FaceFormwork.Bottom）があれば、その種別を下面欄に見せる。
+        var bottom = member.FaceFormworkTypes.FirstOrDefault(f => f.FaceIndex == FaceFormwork.Bottom);
         _bottomFormworkType.SelectedItem = bottom is null
             ? null : _project.FormworkTypes.FirstOrDefault(t => t.Id == bottom.FormworkTypeId);
         if (_bottomFormworkType.SelectedIndex < 0) _bottomFormworkType.SelectedIndex = 0;
@@ -591,10 +591,10 @@ public sealed partial class MemberDialog : DpiAwareForm
             {
                 _member.ConcreteGradeId = (_grade.SelectedItem as ConcreteGrade)?.Id ?? Guid.Empty;
                 _member.FormworkTypeId = (_formworkType.SelectedItem as FormworkType)?.Id ?? Guid.Empty;
-                // 下面（FaceIndex=-1）だけ消して付け直す。指定面（0以上）は残す。
-                _member.FaceFormworkTypes.RemoveAll(f => f.FaceIndex == -1);
+                // 下面（FaceFormwork.Bottom）だけ消して付け直す。指定面（0以上）は残す。
+                _member.FaceFormworkTypes.RemoveAll(f => f.FaceIndex == FaceFormwork.Bottom);
                 if (_bottomFormworkType.SelectedItem is FormworkType bottom)
-                    _member.FaceFormworkTypes.Add(new FaceFormwork(-1, bottom.Id));
+                    _member.FaceFormworkTypes.Add(new FaceFormwork(FaceFormwork.Bottom, bottom.Id));
             }
             _member.Visible = _visible.Checked;
             _member.Memo = _memo.Text;

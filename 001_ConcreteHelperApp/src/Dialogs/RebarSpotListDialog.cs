@@ -183,27 +183,27 @@ public sealed class RebarSpotListDialog : DpiAwareForm
             string page = PageOf(member);
             // A member count of zero or less still counts as one piece, so the bar count never
             // shows 0. Example: BarsPerSpot 4 with Count 0 shows 4, and with Count 3 shows 12.
-            int count_of_member = Math.Max(1, member.Count);
+            int memberCount = Math.Max(1, member.Count);
             // Spots whose kind has been deleted sort last through int.MaxValue, and their row is
             // greyed out with empty size, count, length and mass.
             foreach (var spot in member.RebarSpots.OrderBy(s => _project.FindRebarSpotKind(s.KindId)?.Order ?? int.MaxValue))
             {
-                var kind_of_spot = _project.FindRebarSpotKind(spot.KindId);
-                double mass = MassOf(member, kind_of_spot);
-                int row = _grid.Rows.Add(
+                var spotKind = _project.FindRebarSpotKind(spot.KindId);
+                double mass = MassOf(member, spotKind);
+                int index = _grid.Rows.Add(
                     floor, kind, member.Name,
-                    kind_of_spot?.Name ?? "（種類が消えています）",
-                    kind_of_spot?.Size ?? "",
-                    kind_of_spot is null ? "" : (kind_of_spot.BarsPerSpot * count_of_member).ToString(),
-                    kind_of_spot is null ? "" : kind_of_spot.LengthMm.ToString("0.#"),
-                    kind_of_spot is null ? "" : mass.ToString("0.000"),
+                    spotKind?.Name ?? "（種類が消えています）",
+                    spotKind?.Size ?? "",
+                    spotKind is null ? "" : (spotKind.BarsPerSpot * memberCount).ToString(),
+                    spotKind is null ? "" : spotKind.LengthMm.ToString("0.#"),
+                    spotKind is null ? "" : mass.ToString("0.000"),
                     page);
-                var r = _grid.Rows[row];
-                r.Tag = (member, spot);
-                if (kind_of_spot is null)
-                    r.DefaultCellStyle.ForeColor = SystemColors.GrayText;
+                var row = _grid.Rows[index];
+                row.Tag = (member, spot);
+                if (spotKind is null)
+                    row.DefaultCellStyle.ForeColor = SystemColors.GrayText;
                 else
-                    r.Cells[ColSpot].Style.SelectionBackColor = kind_of_spot.Color;
+                    row.Cells[ColSpot].Style.SelectionBackColor = spotKind.Color;
                 // A spot with a missing kind adds 0 kg but still counts toward the number of
                 // places.
                 total += mass;
@@ -213,14 +213,14 @@ public sealed class RebarSpotListDialog : DpiAwareForm
 
         _total.Text = count == 0
             ? "置いた補強筋はまだありません。ツールバーの「補強筋」から図面に置けます。"
-            : $"{count} か所" + $"　合計 {total:0.000} kg" + "　（行を選んで「選択を削除」または Delete キーで外せます）";
+            : $"{count} か所　合計 {total:0.000} kg　（行を選んで「選択を削除」または Delete キーで外せます）";
     }
 
     /// <summary>積算で数える断面は、印を置いた部材のもの（厚さ 0・高さ 0）。</summary>
     private double MassOf(Member member, RebarSpotKind? kind)
     {
         if (kind is null) return 0;
-        var shape = new RebarShape(_rebar.PartOf(member), 0, 0, 0, 0, 0, 0, 40, member.Count, false, null);
+        var shape = new RebarShape(_rebar.PartOf(member), Count: member.Count);
         return RebarEngine.TotalMassKg(RebarEngine.Spots(shape, new[] { new RebarSpotCount(kind.ToType(), 1) }));
     }
 

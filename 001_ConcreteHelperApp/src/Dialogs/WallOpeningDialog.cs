@@ -168,7 +168,7 @@ public sealed class WallOpeningDialog : DpiAwareForm
         if (exempt)
         {
             lines.Add(
-                $"⚠ この開口はコンクリート・型枠とも控除されません。"
+                "⚠ この開口はコンクリート・型枠とも控除されません。"
                 + $"見付面積が非控除のしきい値（{_project.MinVoidFaceAreaM2:0.##} m²）以下だからです"
                 + "（建築数量積算基準の扱い。設定 →「物件の設定」で変えられます）");
         }
