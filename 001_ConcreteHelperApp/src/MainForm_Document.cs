@@ -12,17 +12,17 @@ public sealed partial class MainForm
     private void UpdateToolbarState()
     {
         var doc = Current;
-        bool has = doc is not null;
-        _firstPage.Enabled = _prevPage.Enabled = has && _canvas.PageIndex > 0;
-        // When has is false the && stops before doc! is read, so a null document is never
+        bool hasDrawing = doc is not null;
+        _firstPage.Enabled = _prevPage.Enabled = hasDrawing && _canvas.PageIndex > 0;
+        // When hasDrawing is false the && stops before doc! is read, so a null document is never
         // dereferenced.
-        _lastPage.Enabled = _nextPage.Enabled = has && _canvas.PageIndex < doc!.PageCount - 1;
+        _lastPage.Enabled = _nextPage.Enabled = hasDrawing && _canvas.PageIndex < doc!.PageCount - 1;
         // The menu items copy the button states, so these lines must stay after the two above.
         _prevPageItem.Enabled = _firstPageItem.Enabled = _prevPage.Enabled;
         _nextPageItem.Enabled = _lastPageItem.Enabled = _nextPage.Enabled;
-        _pageLabel.Text = has ? $"{_canvas.PageIndex + 1} / {doc!.PageCount}" : "- / -";
-        _zoomLabel.Text = has ? $"{_canvas.ZoomPercent:0}%" : "-";
-        _navBar.Visible = has;
+        _pageLabel.Text = hasDrawing ? $"{_canvas.PageIndex + 1} / {doc!.PageCount}" : "- / -";
+        _zoomLabel.Text = hasDrawing ? $"{_canvas.ZoomPercent:0}%" : "-";
+        _navBar.Visible = hasDrawing;
         _canvas.Calibration = Calibration;
         UpdateModeButtons();
         UpdateCalibrationStatus();

@@ -339,14 +339,13 @@ public sealed partial class MainForm
         if (member is null) { SetHint("面の型枠：部材の辺（側面）か内側（下面）をクリックしてください（Esc で終了）。"); return; }
         if (!CanWorkOnPage("面の型枠の指定")) return;
         SelectMembers([member]);
-        var target = member;
         var current = member.FaceFormworkTypes.FirstOrDefault(f => f.FaceIndex == face)?.FormworkTypeId;
         var menu = new ContextMenuStrip();
         menu.Items.Add(new ToolStripLabel(face == FaceFormwork.Bottom ? $"{member.Name} の下面" : $"{member.Name} の側面 {face + 1}"));
         menu.Items.Add(new ToolStripMenuItem($"（部材の型枠：{_project.FormworkTypeOf(member).Name}）", null,
-            (_, _) => SetFaceType(target, face, null)) { Checked = current is null });
+            (_, _) => SetFaceType(member, face, null)) { Checked = current is null });
         foreach (var type in _project.OrderedFormworkTypes)
-            menu.Items.Add(new ToolStripMenuItem(type.Name, Swatch(FormworkColorOf(type)), (_, _) => SetFaceType(target, face, type))
+            menu.Items.Add(new ToolStripMenuItem(type.Name, Swatch(FormworkColorOf(type)), (_, _) => SetFaceType(member, face, type))
             { Checked = current == type.Id });
         menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose));
         menu.Show(_canvas, _canvas.PointToClient(Cursor.Position));
@@ -376,9 +375,8 @@ public sealed partial class MainForm
         _spotButton.DropDownItems.Clear();
         foreach (var kind in _project.OrderedRebarSpotKinds)
         {
-            var k = kind;
-            _spotButton.DropDownItems.Add(new ToolStripMenuItem($"{k.Name}（{k.Size} ×{k.BarsPerSpot} 本）", Swatch(k.Color),
-                (_, _) => { _spotKind = k; SetSpotMode(true); }) { Checked = k == _spotKind });
+            _spotButton.DropDownItems.Add(new ToolStripMenuItem($"{kind.Name}（{kind.Size} ×{kind.BarsPerSpot} 本）", Swatch(kind.Color),
+                (_, _) => { _spotKind = kind; SetSpotMode(true); }) { Checked = kind == _spotKind });
         }
         if (_spotButton.DropDownItems.Count == 0) _spotButton.DropDownItems.Add(new ToolStripMenuItem("（補強筋の種類がありません）") { Enabled = false });
         _spotButton.DropDownItems.Add(new ToolStripSeparator());

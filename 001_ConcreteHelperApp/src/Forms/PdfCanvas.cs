@@ -120,9 +120,9 @@ public sealed class PdfCanvas : ScrollableControl
         double bestArea = double.MaxValue;
         foreach (var m in VisibleMembers.Where(filter ?? (_ => true)))
         {
-            var outline = OutlineOf(m).Select(P).ToList();
+            var outline = OutlineOf(m).Select(ToPt).ToList();
             bool closed = outline.Count >= 3;
-            bool hit = closed ? PolygonMath.Touches(outline, P(p), Tolerance)
+            bool hit = closed ? PolygonMath.Touches(outline, ToPt(p), Tolerance)
                 : Enumerable.Range(0, Math.Max(0, m.Points.Count - 1)).Any(i => DistanceToSegment(p, m.Points[i], m.Points[i + 1]) <= Tolerance);
             double area = closed ? PolygonMath.Area(outline) : 0;
             if (hit && area < bestArea) { best = m; bestArea = area; }
@@ -138,9 +138,9 @@ public sealed class PdfCanvas : ScrollableControl
         return null;
     }
 
-    public static double DistanceToSegment(PointF p, PointF a, PointF b) => PolygonMath.DistanceToSegment(P(a), P(b), P(p));
+    public static double DistanceToSegment(PointF p, PointF a, PointF b) => PolygonMath.DistanceToSegment(ToPt(a), ToPt(b), ToPt(p));
 
-    private static Pt P(PointF p) => new(p.X, p.Y);
+    private static Pt ToPt(PointF p) => new(p.X, p.Y);
 
     private static double Distance(PointF a, PointF b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
