@@ -209,22 +209,19 @@ internal static class PdfiumPaths
     {
         private readonly nint _page;
         private readonly int _deviceW, _deviceH;
-        private int remaining;
+        private readonly int _maxSegments;
         public readonly List<(PointF A, PointF B)> Segments;
 
         public ExtractState(nint page, int maxSegments)
         {
-            remaining = maxSegments;
+            _maxSegments = maxSegments;
             Segments = new List<(PointF, PointF)>();
             _page = page;
             _deviceW = (int)Math.Round(FPDF_GetPageWidth(page) * DeviceScale);
             _deviceH = (int)Math.Round(FPDF_GetPageHeight(page) * DeviceScale);
         }
 
-        /// <summary>
-        /// Despite its name, remaining is the fixed cap and is never decremented.
-        /// </summary>
-        public bool Full => Segments.Count >= remaining;
+        public bool Full => Segments.Count >= _maxSegments;
 
         public PointF ToDisplay(PointF user)
         {

@@ -18,7 +18,7 @@ public sealed class SectionPrinter : IDisposable
     /// Drawing sizes are multiplied by this factor, so the page uses the same unit-based sizes as
     /// the screen.
     /// </summary>
-    private const float Unit = 1.041666666F;
+    private const float Unit = 100f / 96f;
     private const string FontFamily = "Yu Gothic UI";
 
     private readonly SectionModel _model;

@@ -37,11 +37,10 @@ public static class ConcreteReports
 
         var header = rows[0];
         var body = rows.Skip(1).ToList();
-        var columns = Columns(header, body);
         var section = new ReportSection
         {
             Title = QuantityExport.Title(kind),
-            Columns = columns,
+            Columns = Columns(header, body),
             Landscape = header.Length > 7,
             SmallFont = header.Length > 12,
         };

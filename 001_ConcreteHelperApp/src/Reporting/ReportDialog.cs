@@ -200,7 +200,7 @@ public sealed class ReportDialog : DpiAwareForm
 
         // プレビューは持ち主の窓と同じ大きさと場所に開く。持ち主が最大化されていれば
         // 最大化して開き、持ち主がなければ 1000x750 で開く
-        var owner = (Form?)Owner;
+        var owner = Owner;
         // When the owner is maximized or minimized its Bounds is not its normal frame, so
         // RestoreBounds is used and maximizing is applied again in Load.
         var target = owner is null
