@@ -15,7 +15,7 @@ public class ProjectFileTests
     /// </summary>
     private static ConcreteProject BuildSample()
     {
-        const float K = (float)(72 / 25.4 / 100);
+        const float K = (float)(1 / PaperUnit.MmPerPt / 100);
         static PointF At(double x, double y) => new(250 + (float)x * K, 405 - (float)y * K);
         var p = new ConcreteProject();
         p.Info.Name = "サンプル物件";

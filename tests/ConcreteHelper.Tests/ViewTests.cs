@@ -36,11 +36,11 @@ public class ViewTests
         using var bmp = MeasureDrawing.Render(project, doc, 0, 2, legend: false, DrawingColorBy.Kind);
 
         Assert.Equal(new Size(600, 400), bmp.Size);
-        var kind = project.Kinds.First(k => k.Name == "柱").Color;
+        var kindColor = project.Kinds.First(k => k.Name == "柱").Color;
         var inside = bmp.GetPixel(220, 120);
         // 80/255 of the kind colour over the white page.
-        Assert.InRange(inside.R, 255 - (255 - kind.R) * 80 / 255 - 3, 255 - (255 - kind.R) * 80 / 255 + 3);
-        Assert.InRange(inside.G, 255 - (255 - kind.G) * 80 / 255 - 3, 255 - (255 - kind.G) * 80 / 255 + 3);
+        Assert.InRange(inside.R, 255 - (255 - kindColor.R) * 80 / 255 - 3, 255 - (255 - kindColor.R) * 80 / 255 + 3);
+        Assert.InRange(inside.G, 255 - (255 - kindColor.G) * 80 / 255 - 3, 255 - (255 - kindColor.G) * 80 / 255 + 3);
         Assert.Equal(Color.White.ToArgb(), bmp.GetPixel(100, 350).ToArgb());
     }
 
