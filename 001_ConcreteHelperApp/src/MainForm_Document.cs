@@ -134,8 +134,7 @@ public sealed partial class MainForm
     /// <summary>
     /// 検討線分。属する文書とページ、図面上の始点 A と終点 B を持つ。
     /// </summary>
-    private sealed record SectionLine(System.Guid DocId, int Page,
-        System.Drawing.PointF A, System.Drawing.PointF B);
+    private sealed record SectionLine(Guid DocId, int Page, PointF A, PointF B);
 
     private enum DrawMode
     {

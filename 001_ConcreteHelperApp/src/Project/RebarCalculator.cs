@@ -56,14 +56,14 @@ public sealed class RebarCalculator
             .Select(x => new RebarSpotCount(x.kind!.ToType(), x.n)).ToList();
         if (counts.Count == 0) return [];
 
-        // Spot bars need no member geometry, so a shape with zero dimensions and a fixed value of
-        // 40 in the cover slot is enough. Only the part and the member count carry over.
-        RebarShape generic = new(part, 0, 0, 0, 0, 0, 0, 40, member.Count, false, null);
+        // Spot bars need no member geometry, so a shape with zero dimensions and the default cover
+        // is enough. Only the part and the member count carry over.
+        RebarShape generic = new(part, Count: member.Count);
         return RebarEngine.Spots(generic, counts);
     }
 
     /// <summary>
-    /// Operator precedence reads this as (!IsVoid &amp;&amp; part is Slab) or part is Footing.
+    /// A void takes no spots; otherwise only a slab or a footing does (`or` joins the two patterns).
     /// </summary>
     public bool CanPlaceSpots(Member member)
         => !member.IsVoid && PartOf(member) is RebarPart.Slab or RebarPart.Footing;
