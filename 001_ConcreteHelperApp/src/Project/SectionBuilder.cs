@@ -145,7 +145,7 @@ public static class SectionBuilder
         // project sort as int.MaxValue, so they are drawn first.
         var boxes = collected
             .OrderBy(b => b.box.IsVoid)               // 開口は最後に（壁の上に重ねる）
-            .ThenByDescending(b => b.kindPriority)       // 優先度の低いものを先に描く
+            .ThenByDescending(b => b.kindPriority)    // 優先度の低いものを先に描く
             .ThenByDescending(b => b.memberOrder)
             .Select(b => b.box)
             .ToList();
